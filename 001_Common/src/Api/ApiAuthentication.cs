@@ -196,7 +196,7 @@ public class ApiAuthentication : ApiHandler
 		// The challenge is escaped because it goes into the query string, where characters like
 		// '+', '/' and '=' would otherwise change its meaning.
 		string escapedChallenge = Uri.EscapeDataString(challenge);
-		string completeUrl = GetCompleteAuthenticationUrl("/api/auth/v1/cancel?challenge={0}", escapedChallenge);
+		string completeUrl = GetCompleteAuthenticationUrl("/api/auth/v1/cancel?challenge={0}", new[] { escapedChallenge });
 		var response = await client.GetAsync(completeUrl);
 		logger.LogDebug("Call complete");
 

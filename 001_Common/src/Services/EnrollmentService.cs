@@ -53,9 +53,9 @@ public class EnrollmentService : IEnrollmentService
 
         var apiEnrollment = new ApiEnrollment(httpClientHelper, logger);
         var response = await apiEnrollment.ValidateActivationCodeAsync(personId, activationCode, cancellationToken);
-        // Any non-Okay status is mapped to an EnrollmentSessionResult instead of throwing, so
+        // Any non-Success status is mapped to an EnrollmentSessionResult instead of throwing, so
         // callers always get a result value.
-        if (response.ApiStatus.StatusCode != ApiStatus.ApiStatusCode.Okay)
+        if (response.ApiStatus.StatusCode != ApiStatus.ApiStatusCode.Success)
         {
             switch (response.ApiStatus.HttpStatusCode)
             {
@@ -165,7 +165,7 @@ public class EnrollmentService : IEnrollmentService
             // through the helper and bound to the service base address.
             var publicKeyCredentialCreate = await Fido2Helper.CreatePublicKeyCredentialAsync(credentialCreateOptions, signatureHelper, apiEnrollment.GetBaseUri(), certificate);
             var response = await apiEnrollment.ActivateCertificateAsync(publicKeyCredentialCreate, cancellationToken);
-            if (response.ApiStatus.StatusCode != ApiStatus.ApiStatusCode.Okay)
+            if (response.ApiStatus.StatusCode != ApiStatus.ApiStatusCode.Success)
             {
                 switch (response.ApiStatus.HttpStatusCode)
                 {
@@ -194,7 +194,7 @@ public class EnrollmentService : IEnrollmentService
                         }
                 }
 
-                // Every non-Okay activation response counts as a failure whatever its status. The
+                // Every non-Success activation response counts as a failure whatever its status. The
                 // switch only changes what is logged.
                 activationSucceeded = false;
             }
@@ -209,6 +209,6 @@ public class EnrollmentService : IEnrollmentService
         logger.LogDebug("Certificate activated, returning {value}", activationSucceeded.ToString());
         // Both a failed validation and a failed activation return BadParameters, so callers cannot
         // tell which step failed.
-        return activationSucceeded ? EnrollmentRegisterResult.CertificateActivated : EnrollmentRegisterResult.BadParameters;
+        return activationSucceeded ? EnrollmentRegisterResult.ActivationSuccessful : EnrollmentRegisterResult.BadParameters;
     }
 }

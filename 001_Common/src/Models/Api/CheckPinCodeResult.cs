@@ -1,0 +1,7 @@
+namespace Common.Models.Api;
+
+/// <summary>
+/// Return type of the server PIN check, which is not implemented for desktop platforms.
+/// </summary>
+public class CheckPinCodeResult {
+}

@@ -1,0 +1,5 @@
+namespace Common.Models.Api;
+
+public class GetConfigurationResult {
+    public GetConfigurationResultCode ResultCode { get; set; }
+}

@@ -1,0 +1,11 @@
+using System.Security.Cryptography.X509Certificates;
+using Common.Helpers;
+
+namespace Common.Services;
+
+public interface IEnrollmentService
+{
+    Task<EnrollmentSessionResult> ValidateActivationCodeAsync(string personId, string? activationCode, CancellationToken cancellationToken);
+
+    Task<EnrollmentRegisterResult> ActivateCertificateAsync(X509Certificate2? certificate, ISignatureHelper signatureHelper, CancellationToken cancellationToken);
+}
