@@ -65,4 +65,10 @@ public enum RevocationReason {
 
     [EnumMember(Value = "UNRECOGNIZED_CRIT_EXT")]
     UnrecognizedCritExt,
+
+    [EnumMember(Value = "NEW_CERT_ISSUED")]
+    NewCertIssued,
+
+    [EnumMember(Value = "SUPERSEDED")]
+    Superseded,
 };

@@ -19,5 +19,7 @@ public enum AuthenticationSessionResult {
     ErrorOccurred,
     CompleteFailed,
     ActionCancelled,
-    BiometricsLockout
+    BiometricsLockout,
+    RegistrationNotEnabled,
+    RegistrationConditionNotMet
 }

@@ -10,6 +10,7 @@ using Tokens.Implementations;
 using Tokens.Models;
 
 namespace AuthenticationClient.Helpers;
+using App = AuthenticationClient.Resources.Languages.App;
 
 /// <summary>
 /// Wraps an IToken and turns PKCS#11 result codes from login, PIN change and PUK unlock into

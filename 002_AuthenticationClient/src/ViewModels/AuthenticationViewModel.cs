@@ -312,8 +312,8 @@ public partial class AuthenticationViewModel : BaseViewModel, IQueryAttributable
     private async Task InitializeAsync()
     {
         var pinLengths = await preferencesService.GetPinCodeLengthsAsync();
-        MinPinLength = pinLengths.MinLength;
-        MaxPinLength = pinLengths.MaxLength;
+        MinPinLength = pinLengths.minPinLength;
+        MaxPinLength = pinLengths.maxPinLength;
 
         PinHasErrors = false;
         IsPinCodeTextLengthValid = false;
@@ -372,7 +372,7 @@ public partial class AuthenticationViewModel : BaseViewModel, IQueryAttributable
             logger.LogDebug("CompleteAuthRequestAsync completed, result code = {result}. TransactionId/correlationId: {id}", sessionResult.ToString(), TransactionId);
             // Any result other than Success, including an exception, counts as a failure for the
             // caller.
-            return sessionResult == AuthenticationSessionResult.Success;
+            return sessionResult == AuthenticationSessionResult.SessionCompleted;
         }
         catch (Exception ex)
         {

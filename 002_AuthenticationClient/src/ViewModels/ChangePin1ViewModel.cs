@@ -13,6 +13,7 @@ using Microsoft.Maui.ApplicationModel;
 using Tokens.Models;
 
 namespace AuthenticationClient.ViewModels;
+using App = AuthenticationClient.Resources.Languages.App;
 
 public partial class ChangePin1ViewModel : BaseViewModel, IQueryAttributable
 {
@@ -80,7 +81,7 @@ public partial class ChangePin1ViewModel : BaseViewModel, IQueryAttributable
         try
         {
             // Login with the old PIN
-            var errorMessage = tokenHelper.LoginToToken(PinType.USER_PIN, PinCodeEntryValue);
+            var errorMessage = tokenHelper.LoginToToken(PinType.Authentication, PinCodeEntryValue);
 
             PinErrorMessage = string.IsNullOrEmpty(errorMessage) ? string.Empty : errorMessage;
             PinHasErrors = !string.IsNullOrEmpty(PinErrorMessage);
@@ -92,7 +93,7 @@ public partial class ChangePin1ViewModel : BaseViewModel, IQueryAttributable
                 logger.LogError("Login unsuccessful: {0}", errorMessage);
                 // A failed login may have used the last attempt; only a blocked user PIN redirects
                 // to the unblock flow, any other failure keeps the user here with the error shown.
-                if (activeTokenInfo.Token.IsPinBlocked(PinType.USER_PIN))
+                if (activeTokenInfo.Token.IsPinBlocked(PinType.Authentication))
                 {
                     var navigationParameters = new NavigationParameters("activeTokenInfo", activeTokenInfo);
                     await GotoPage("UnblockPin1Page", navigationParameters.GetParameters(), false);
@@ -102,7 +103,7 @@ public partial class ChangePin1ViewModel : BaseViewModel, IQueryAttributable
             }
 
             // Change the PIN
-            errorMessage = tokenHelper.ChangePin(PinType.USER_PIN, PinCodeEntryValue, NewPinCodeEntryValue);
+            errorMessage = tokenHelper.ChangePin(PinType.Authentication, PinCodeEntryValue, NewPinCodeEntryValue);
 
             NewPinErrorMessage = string.IsNullOrEmpty(errorMessage) ? string.Empty : errorMessage;
             NewPinHasErrors = !string.IsNullOrEmpty(NewPinErrorMessage);

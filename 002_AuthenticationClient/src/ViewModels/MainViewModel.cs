@@ -6,6 +6,7 @@ using AuthenticationClient.Helpers.Messages;
 using AuthenticationClient.Models;
 using AuthenticationClient.Services;
 using AuthenticationClient.Views;
+using AuthenticationClient.Views.Settings;
 using CommunityToolkit.Maui.Core;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -401,8 +402,9 @@ namespace AuthenticationClient.ViewModels
         }
 
         /// <summary>
-        /// Success and NotChanged continue. Changed stops with AppCantValidateConfiguration. Any
-        /// other result code falls back to the freshness of the cached configuration.
+        /// ValidateOk and ConfigurationUnchanged continue. ValidateNotOk stops with
+        /// AppCantValidateConfiguration. Any other result code falls back to the freshness of the
+        /// cached configuration.
         /// </summary>
         private async Task<bool> DetermineClientConfigurationAsync(CancellationToken cancellationToken)
         {
@@ -412,13 +414,13 @@ namespace AuthenticationClient.ViewModels
                 this.logger.LogDebug("Result of {method}: {resultCode}", nameof(configurationService.GetConfigurationAsync), getConfigurationResult.ResultCode);
 
                 // Configuration fetched successfully or has not changed since last check
-                if (getConfigurationResult.ResultCode == GetConfigurationResultCode.Success || getConfigurationResult.ResultCode == GetConfigurationResultCode.NotChanged)
+                if (getConfigurationResult.ResultCode == GetConfigurationResultCode.ValidateOk || getConfigurationResult.ResultCode == GetConfigurationResultCode.ConfigurationUnchanged)
                 {
                     return true;
                 }
 
                 // The configuration has changed compared to the locally cached one
-                if (getConfigurationResult.ResultCode == GetConfigurationResultCode.Changed)
+                if (getConfigurationResult.ResultCode == GetConfigurationResultCode.ValidateNotOk)
                 {
                     this.SetMessageState(GenericMessageState.AppCantValidateConfiguration);
                     return false;
@@ -480,7 +482,7 @@ namespace AuthenticationClient.ViewModels
                 result = await configurationService.CheckVersionInfoAsync();
                 this.logger.LogDebug("Check client version {checkClientVersionResult}", result.ToString());
 
-                if (result.ResultCode != CheckVersionResultCode.Success)
+                if (result.ResultCode != CheckVersionResultCode.CheckVersionSucceeded)
                 {
                     this.SetMessageState(GenericMessageState.GenericServerConnectError);
                     return false;
@@ -585,9 +587,9 @@ namespace AuthenticationClient.ViewModels
             }
             catch (HttpRequestException httpEx)
             {
-                // The reasonCode from ApiHandler.GetExceptionReason is used as the server URL,
-                // both in the log and as the message footer.
-                string lastUsedServerUrl = ApiHandler.GetExceptionReason(httpEx).reasonCode;
+                // The server URL from ApiHandler.GetExceptionReason is used both in the log and as
+                // the message footer.
+                string lastUsedServerUrl = ApiHandler.GetExceptionReason(httpEx).ServerUrl;
                 this.logger.LogError(httpEx, "Error occurred when fetching revocation data ({lastUsedServerUrl}): {exceptionMessage}", lastUsedServerUrl, httpEx.Message);
                 this.SetMessageState(GenericMessageState.GenericServerConnectError, lastUsedServerUrl);
             }
@@ -612,7 +614,7 @@ namespace AuthenticationClient.ViewModels
 
             if (this.activeTokenInfo != null)
             {
-                if (ActiveTokenInfo.Token.IsPinBlocked(PinType.Code))
+                if (ActiveTokenInfo.Token.IsPinBlocked(PinType.Authentication))
                 {
                     logger.LogDebug("PIN type authentication is locked");
                     NavigationParameters parameters = new NavigationParameters("activeTokenInfo", activeTokenInfo);
@@ -681,7 +683,7 @@ namespace AuthenticationClient.ViewModels
             {
                 CheckPendingRequestsResult result = await authenticationService.CheckPendingRequestsAsync(new List<string>(this.ActiveTokenInfo.CredentialIds.Keys), cancellationToken);
 
-                if (result.ResultCode == AuthenticationSessionResult.CredentialMissing)
+                if (result.ResultCode == AuthenticationSessionResult.MissingCredential)
                 {
                     CertificateRegistrationInfo certificateRegistrationInfo = new CertificateRegistrationInfo
                     {
@@ -724,7 +726,7 @@ namespace AuthenticationClient.ViewModels
                 }
 
                 // The certificate is already registered to account, nothing to do
-                else if (this.CurrentMessageState != GenericMessageState.CredentialExpiresSoon && result.ResultCode == AuthenticationSessionResult.NoPendingRequests)
+                else if (this.CurrentMessageState != GenericMessageState.CredentialExpiresSoon && result.ResultCode == AuthenticationSessionResult.NoSessionExists)
                 {
                     logger.LogDebug("Already registered to authentication service: {baseUrl}", localConfigurationService.AuthenticationBaseUrl);
                     this.SetMessageState(GenericMessageState.None);
@@ -762,11 +764,11 @@ namespace AuthenticationClient.ViewModels
             DateTime latestExpireDate = DateTime.MinValue;
             DateTime latestTransportExpiredate = DateTime.MinValue;
 
-            foreach (X509Certificate2 certificate in tokenInfo.Certificates[PinType.Code])
+            foreach (X509Certificate2 certificate in tokenInfo.Certificates[PinType.Authentication])
             {
                 // Check if certificate is recovation-checked and not revoked
                 tokenInfo.CertificateStatuses.TryGetValue(certificate.Thumbprint.ToLower(), out CertificateStatus currentStatus);
-                if (currentStatus != null && currentStatus.RevocationStatus.Status != CredentialStatus.Ok)
+                if (currentStatus != null && currentStatus.RevocationStatus.Status != CredentialStatus.Accepted)
                 {
                     logger.LogDebug("Skipping invalid certificate when processing token validity: Subject={subjectName}, Issuer={issuerName}, S/N={serialNumber}", certificate.SubjectName.Name, certificate.IssuerName.Name, certificate.SerialNumber);
                     continue;
@@ -907,7 +909,7 @@ namespace AuthenticationClient.ViewModels
 
                 Dictionary<string, CertificateStatus> certStatuses = await certificateService.CheckRevocationStatusAsync(certificatesToCheck);
 
-                if (certStatuses.Values.Any(s => s.RevocationStatus.Status == CredentialStatus.NotChecked))
+                if (certStatuses.Values.Any(s => s.RevocationStatus.Status == CredentialStatus.NotExecuted))
                 {
                     logger.LogDebug("Revocation status for at least one credential was not executed by authentication service: {baseUrl}", localConfigurationService.AuthenticationBaseUrl);
                 }
@@ -932,7 +934,7 @@ namespace AuthenticationClient.ViewModels
                  */
 
                 Dictionary<string, X509Certificate2> validCertificates = new Dictionary<string, X509Certificate2>();
-                foreach (X509Certificate2 cert in certificates[PinType.Code])
+                foreach (X509Certificate2 cert in certificates[PinType.Authentication])
                 {
                     string indata = Base64Helper.Base64Encode(CertificateHelper.GetCredentialId(cert));
                     string cardId = cert.Thumbprint.ToLower();
@@ -948,7 +950,7 @@ namespace AuthenticationClient.ViewModels
                         continue;
                     }
 
-                    if (value == null || value.RevocationStatus.Status != CredentialStatus.Ok)
+                    if (value == null || value.RevocationStatus.Status != CredentialStatus.Accepted)
                     {
                         logger.LogDebug("Skipping unaccepted credential in list of credentialIds (Subject: {subjectName} Issuer: {issuerName} S/N: {serialNumber}", cert.SubjectName.Name, cert.IssuerName.Name, cert.SerialNumber);
                         continue;
@@ -975,7 +977,7 @@ namespace AuthenticationClient.ViewModels
                     TokenInfo tokenInfo = new TokenInfo
                     {
                         Token = token,
-                        TokenFlags = token.GetTokenFlags(PinType.Code),
+                        TokenFlags = token.GetTokenFlags(PinType.Authentication),
                         TokenSerialNumber = tokenSerialNumber,
                         Certificates = certificates,
                         CredentialIds = validCertificates,
@@ -1018,7 +1020,7 @@ namespace AuthenticationClient.ViewModels
 
             if (token != null)
             {
-                nonRootCertificates[PinType.Code] = GetUserCertificatesByType(token, PinType.Code);
+                nonRootCertificates[PinType.Authentication] = GetUserCertificatesByType(token, PinType.Authentication);
 
                 if (token.GetSupportedPINTypes().Contains(PinType.ReadOnly))
                 {
@@ -1268,27 +1270,28 @@ namespace AuthenticationClient.ViewModels
             // service becomes empty, and the display property then returns an empty string.
             TransactionId = authenticationService.GetTransactionId() ?? string.Empty;
 
-            if (result.ResultCode == AuthenticationSessionResult.PendingRequestExists)
+            if (result.ResultCode == AuthenticationSessionResult.SessionExists)
             {
                 return true;
             }
 
             switch (result.ResultCode)
             {
-                case AuthenticationSessionResult.CredentialMissing:
+                case AuthenticationSessionResult.MissingCredential:
                 {
                     string credentials = result.CredentialIds != null ? string.Join(",", result.CredentialIds) : string.Empty;
                     logger.LogDebug("User has unregistered credentials ({credentialIds})", credentials);
                     break;
                 }
 
-                case AuthenticationSessionResult.NotAuthorized:
+                case AuthenticationSessionResult.RevokedCredential:
+                case AuthenticationSessionResult.UnknownRevocationStatus:
                 {
                     logger.LogError("User is not authorized");
                     break;
                 }
 
-                case AuthenticationSessionResult.LoaMismatch:
+                case AuthenticationSessionResult.CredentialConflict:
                 {
                     logger.LogError("Issuer not allowed / Credential conflict");
                     break;
@@ -1300,7 +1303,7 @@ namespace AuthenticationClient.ViewModels
             bool allowChangeEnvironment = await preferencesService.GetMenuEnvironmentSwitcherStateAsync();
 
             // Determine the message to display
-            if (result.ResultCode == AuthenticationSessionResult.NoPendingRequests && this.HasAppBeenSwitched() && allowChangeEnvironment)
+            if (result.ResultCode == AuthenticationSessionResult.NoSessionExists && this.HasAppBeenSwitched() && allowChangeEnvironment)
             {
                 // Indicates the user is probably using the wrong environment (e.g. PROD/TEST)
                 this.DisplayNotification(GenericMessageState.AuthFailedChangeEnvironment);
@@ -1311,7 +1314,7 @@ namespace AuthenticationClient.ViewModels
                     app.HasBeenSwitchedFromOtherApp = false;
                 }
             }
-            else if (result.ResultCode == AuthenticationSessionResult.LoaMismatch)
+            else if (result.ResultCode == AuthenticationSessionResult.CredentialConflict)
             {
                 this.DisplayNotification(GenericMessageState.AuthInvalidLoa);
             }

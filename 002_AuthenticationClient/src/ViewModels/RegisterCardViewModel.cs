@@ -15,6 +15,7 @@ using Tokens.Models;
 
 
 namespace AuthenticationClient.ViewModels;
+using App = AuthenticationClient.Resources.Languages.App;
 
 public partial class RegisterCardViewModel : BaseViewModel, IQueryAttributable
 {
@@ -182,7 +183,7 @@ public partial class RegisterCardViewModel : BaseViewModel, IQueryAttributable
         {
             // A null return means the login succeeded; any non-null message, even an empty one, is
             // treated as a failed login below.
-            string? retMsg = tokenHelper.LoginToToken(PinType.OTP, this.pinCodeEntryValue);
+            string? retMsg = tokenHelper.LoginToToken(PinType.Authentication, this.pinCodeEntryValue);
 
             this.PinErrorMessage = string.IsNullOrEmpty(retMsg) ? string.Empty : retMsg;
             this.PinHasErrors = !string.IsNullOrEmpty(this.PinErrorMessage);
@@ -195,7 +196,7 @@ public partial class RegisterCardViewModel : BaseViewModel, IQueryAttributable
             {
                 // Only a blocked OTP PIN leaves this screen; any other login failure stays here
                 // with the error message shown.
-                if (this.activeTokenInfo.Token.IsPinBlocked(PinType.OTP))
+                if (this.activeTokenInfo.Token.IsPinBlocked(PinType.Authentication))
                 {
                     NavigationParameters navigationParams = new NavigationParameters("activeTokenInfo", 
                     this.activeTokenInfo);
@@ -331,7 +332,7 @@ public partial class RegisterCardViewModel : BaseViewModel, IQueryAttributable
         
         // Reports success when at least one certificate activated, even if others failed; an empty
         // pending list or entries with only null certificate lists yield false.
-        return activationResults.Any(result => result == EnrollmentRegisterResult.Success);
+        return activationResults.Any(result => result == EnrollmentRegisterResult.ActivationSuccessful);
     }
     
     private bool IsPinCodeValidLength()

@@ -318,13 +318,13 @@ public partial class SampleViewModel : BaseViewModel
             // Only the first available token is passed on, and the fixed certificate is presented
             // as unregistered. The keys "activeTokenInfo" and "unregCert" must match what the
             // registration page reads.
-            NavigationParameters navigationParameters = new NavigationParameters("activeTokenInfo", tokens[0]);
+            NavigationParameters navigationParameters = new NavigationParameters("activeTokenInfo", new Tokens.Models.TokenInfo { Token = tokens[0] });
             navigationParameters.AddParameter("unregCert", unregisteredCertificateInfos);
             try
             {
                 // The route is taken from the page type name, so renaming the page type changes
                 // the route it must be registered under.
-                await Shell.Current.GoToAsync(nameof(Pages.RegisterCardPage), navigationParameters.GetParameters());
+                await Shell.Current.GoToAsync(nameof(Views.RegisterCard.RegisterCardPage), navigationParameters.GetParameters());
             }
             catch (Exception e)
             {
@@ -339,7 +339,7 @@ public partial class SampleViewModel : BaseViewModel
         {
             // Navigation errors, such as an unregistered route, are caught and ignored, so the
             // page simply does not open.
-            await Shell.Current.GoToAsync(nameof(Pages.SettingsPage));
+            await Shell.Current.GoToAsync(nameof(Views.Settings.SettingsPage));
         }
         catch (Exception e)
         {
@@ -351,7 +351,7 @@ public partial class SampleViewModel : BaseViewModel
     {
         try
         {
-            await Shell.Current.GoToAsync(nameof(Pages.UnblockPin1Page));
+            await Shell.Current.GoToAsync(nameof(Views.UnblockPin1Page));
         }
         catch (Exception e)
         {

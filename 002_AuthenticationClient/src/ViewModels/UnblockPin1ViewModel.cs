@@ -10,6 +10,7 @@ using Microsoft.Extensions.Logging;
 using Tokens.Models;
 
 namespace AuthenticationClient.ViewModels;
+using App = AuthenticationClient.Resources.Languages.App;
 
 public partial class UnblockPin1ViewModel: BaseViewModel, IQueryAttributable {
   private readonly IPreferencesService preferencesService;
@@ -168,9 +169,9 @@ public partial class UnblockPin1ViewModel: BaseViewModel, IQueryAttributable {
     TokenHelper tokenHelper = new(activeTokenInfo!.Token, logger);
 
     // Only a blocked user PIN is unlocked; otherwise nothing happens and no message is shown.
-    if (activeTokenInfo.Token.IsPinBlocked(PinType.UserPin)) {
+    if (activeTokenInfo.Token.IsPinBlocked(PinType.Authentication)) {
       (string? errorMessage, bool showGeneralErrorMessage) =
-        tokenHelper.UnlockPin(PinType.UserPin, NewPinCodeEntryValue, PukCodeEntryValue, false);
+        tokenHelper.UnlockPin(PinType.Authentication, NewPinCodeEntryValue, PukCodeEntryValue, false);
 
       // A general error hides the unlock-code error state unchanged and stops before any
       // navigation or clearing.

@@ -50,6 +50,7 @@ public class DotActivityIndicatorView : ContentView
 
     public Color DotColor
     {
+        get => (Color)base.GetValue(DotColorProperty);
         set => base.SetValue(DotColorProperty, value);
     }
 
@@ -62,6 +63,7 @@ public class DotActivityIndicatorView : ContentView
 
     public int Spacing
     {
+        get => (int)base.GetValue(SpacingProperty);
         set => base.SetValue(SpacingProperty, value);
     }
 
@@ -74,13 +76,14 @@ public class DotActivityIndicatorView : ContentView
 
     public bool IsRunning
     {
+        get => (bool)base.GetValue(IsRunningProperty);
         set => base.SetValue(IsRunningProperty, value);
     }
 
     public DotActivityIndicatorView()
     {
         // Spacing is read in the constructor, before any XAML or binding value is applied, so it
-        // is always the default 0 here; a later Spacing set does not reach this layout.
+        // is always the default 0 here; the change handler applies a later Spacing.
         this.BuildActivityIndicator(new HorizontalStackLayout { Spacing = (int)base.GetValue(SpacingProperty) });
         // Subscribe after the build so that property changes arriving from XAML or bindings reach
         // the handler, which must apply Spacing, DotColor and IsRunning after construction.
@@ -89,6 +92,13 @@ public class DotActivityIndicatorView : ContentView
 
     private void BuildActivityIndicator(HorizontalStackLayout container)
     {
+        // Three round dots; the change handler colours them and shows or hides them with IsRunning.
+        for (int i = 0; i < 3; i++)
+        {
+            container.Add(new BoxView { WidthRequest = 12, HeightRequest = 12, CornerRadius = 6, VerticalOptions = LayoutOptions.Center });
+        }
+
+        this.Content = container;
     }
 
     /// <summary>
@@ -97,5 +107,22 @@ public class DotActivityIndicatorView : ContentView
     /// </summary>
     private void DotActivityIndicatorPropertyChanged(object sender, PropertyChangedEventArgs eventArguments)
     {
+        var container = (HorizontalStackLayout)this.Content;
+
+        if (eventArguments.PropertyName == SpacingProperty.PropertyName)
+        {
+            container.Spacing = this.Spacing;
+        }
+        else if (eventArguments.PropertyName == DotColorProperty.PropertyName)
+        {
+            foreach (BoxView dot in container.Children)
+            {
+                dot.Color = this.DotColor;
+            }
+        }
+        else if (eventArguments.PropertyName == IsRunningProperty.PropertyName)
+        {
+            container.IsVisible = this.IsRunning;
+        }
     }
 }

@@ -13,14 +13,21 @@ public partial class GenericMessageView : ContentView
     private static int daysToExpire;
     private static DateTime dateExpired;
 
+    public static readonly BindableProperty StateProperty =
+        BindableProperty.Create(nameof(State), typeof(GenericMessageState?), typeof(GenericMessageView), propertyChanged: stateChanged);
+    public static readonly BindableProperty FooterTextProperty =
+        BindableProperty.Create(nameof(FooterText), typeof(string), typeof(GenericMessageView), string.Empty, propertyChanged: footerTextChanged);
+
     public GenericMessageState? State
     {
-        set { SetValue(stateProperty, value); }
+        get { return (GenericMessageState?)GetValue(StateProperty); }
+        set { SetValue(StateProperty, value); }
     }
 
     public string FooterText
     {
-        set { SetValue(footerTextProperty, value); }
+        get { return (string)GetValue(FooterTextProperty); }
+        set { SetValue(FooterTextProperty, value); }
     }
 
     /// <summary>

@@ -6,15 +6,19 @@ namespace AuthenticationClient.Helpers.Controls
 {
     public partial class PasswordEntry : Entry
     {
+        public static readonly BindableProperty SecurePasswordProperty =
+            BindableProperty.Create(nameof(SecurePassword), typeof(SecureString), typeof(PasswordEntry));
+
         // Create a property through which data can be sent.
         public SecureString SecurePassword
         {
-            set { SetValue(securePasswordProperty, value); }
+            get { return (SecureString)GetValue(SecurePasswordProperty); }
+            set { SetValue(SecurePasswordProperty, value); }
         }
 
         public PasswordEntry()
         {
-            // Both handlers read securePasswordProperty; SecurePassword must hold an object before
+            // Both handlers read SecurePasswordProperty; SecurePassword must hold an object before
             // typing or IsPassword changes, or the cast result is null and the assignment throws.
             TextChanged += PasswordEntry_TextChanged;
             PropertyChanged += PasswordEntry_PropertyChanged;
@@ -27,14 +31,14 @@ namespace AuthenticationClient.Helpers.Controls
             // toggled.
             if (e.PropertyName == IsPasswordProperty.PropertyName)
             {
-                ((SecureString)GetValue(securePasswordProperty)).IsVisible = false;
+                ((SecureString)GetValue(SecurePasswordProperty)).IsVisible = false;
             }
         }
 
         // Two-Way binding for the password text in this control to SecurePassword in LoginPinCodeEntry.
         private void PasswordEntry_TextChanged(object sender, TextChangedEventArgs eventArguments)
         {
-            ((SecureString)GetValue(securePasswordProperty)).PasswordEntered = eventArguments.NewTextValue;
+            ((SecureString)GetValue(SecurePasswordProperty)).PasswordEntered = eventArguments.NewTextValue;
         }
     }
 }

@@ -9,44 +9,71 @@ namespace AuthenticationClient.Helpers.Controls;
 
 public partial class PinCodeEntryView : ContentView
 {
+    public static readonly BindableProperty PinHeadingLabelProperty =
+        BindableProperty.Create(nameof(PinHeadingLabel), typeof(string), typeof(PinCodeEntryView), string.Empty, propertyChanged: PinHeadingLabelChanged);
+    // Unbound, the entry accepts any length, as a plain Entry does.
+    public static readonly BindableProperty PinCodeMaxDigitsProperty =
+        BindableProperty.Create(nameof(PinCodeMaxDigits), typeof(int), typeof(PinCodeEntryView), int.MaxValue, propertyChanged: PinCodeMaxDigitsChanged);
+    public static readonly BindableProperty PinCodeTextProperty =
+        BindableProperty.Create(nameof(PinCodeText), typeof(string), typeof(PinCodeEntryView), string.Empty, propertyChanged: PinCodeTextChanged);
+    public static readonly BindableProperty PinErrorTextProperty =
+        BindableProperty.Create(nameof(PinErrorText), typeof(string), typeof(PinCodeEntryView), string.Empty, propertyChanged: PinErrorTextChanged);
+    public static readonly BindableProperty PinHasErrorsProperty =
+        BindableProperty.Create(nameof(PinHasErrors), typeof(bool), typeof(PinCodeEntryView), false, propertyChanged: PinHasErrorsChanged);
+    public static readonly BindableProperty PinCodeTextChangedCommandProperty =
+        BindableProperty.Create(nameof(PinCodeTextChangedCommand), typeof(IRelayCommand), typeof(PinCodeEntryView));
+    public static readonly BindableProperty PinCodeCompletedCommandProperty =
+        BindableProperty.Create(nameof(PinCodeCompletedCommand), typeof(IRelayCommand), typeof(PinCodeEntryView));
+    // Each view creates its own SecureString, so two entries on one page never share a PIN.
+    public static readonly BindableProperty SecurePasswordProperty =
+        BindableProperty.Create(nameof(SecurePassword), typeof(SecureString), typeof(PinCodeEntryView), defaultValueCreator: bindable => new SecureString());
+
     public string PinHeadingLabel
     {
-        set { SetValue(pinHeadingLabelProperty, value); }
+        get { return (string)GetValue(PinHeadingLabelProperty); }
+        set { SetValue(PinHeadingLabelProperty, value); }
     }
 
     public int PinCodeMaxDigits
     {
-        set { SetValue(pinMaxDigitsProperty, value); }
+        get { return (int)GetValue(PinCodeMaxDigitsProperty); }
+        set { SetValue(PinCodeMaxDigitsProperty, value); }
     }
 
     public string PinCodeText
     {
-        set { SetValue(pinCodeTextProperty, value); }
+        get { return (string)GetValue(PinCodeTextProperty); }
+        set { SetValue(PinCodeTextProperty, value); }
     }
 
     public string PinErrorText
     {
-        set { SetValue(pinErrorTextProperty, value); }
+        get { return (string)GetValue(PinErrorTextProperty); }
+        set { SetValue(PinErrorTextProperty, value); }
     }
 
     public bool PinHasErrors
     {
-        set { SetValue(pinHasErrorsProperty, value); }
+        get { return (bool)GetValue(PinHasErrorsProperty); }
+        set { SetValue(PinHasErrorsProperty, value); }
     }
 
     public IRelayCommand PinCodeTextChangedCommand
     {
-        set { SetValue(pinCodeTextChangedCommandProperty, value); }
+        get { return (IRelayCommand)GetValue(PinCodeTextChangedCommandProperty); }
+        set { SetValue(PinCodeTextChangedCommandProperty, value); }
     }
 
     public IRelayCommand PinCodeCompletedCommand
     {
-        set { SetValue(pinCodeCompletedCommandProperty, value); }
+        get { return (IRelayCommand)GetValue(PinCodeCompletedCommandProperty); }
+        set { SetValue(PinCodeCompletedCommandProperty, value); }
     }
 
     public SecureString SecurePassword
     {
-        set { SetValue(securePasswordProperty, value); }
+        get { return (SecureString)GetValue(SecurePasswordProperty); }
+        set { SetValue(SecurePasswordProperty, value); }
     }
 
     /// <summary>
@@ -104,7 +131,7 @@ public partial class PinCodeEntryView : ContentView
         // IsPassword is raised on the view.
         if (e.PropertyName == Entry.IsPasswordProperty.PropertyName)
         {
-            ((SecureString)GetValue(securePasswordProperty)).IsVisible = true;
+            ((SecureString)GetValue(SecurePasswordProperty)).IsVisible = true;
         }
     }
 
@@ -116,24 +143,24 @@ public partial class PinCodeEntryView : ContentView
     {
         if (e.PropertyName == Entry.IsPasswordProperty.PropertyName)
         {
-            ((SecureString)GetValue(securePasswordProperty)).IsVisible = passwordEntry.IsPassword;
+            ((SecureString)GetValue(SecurePasswordProperty)).IsVisible = passwordEntry.IsPassword;
         }
     }
 
     // Two-Way binding for the password text in this control to SecurePassword in LoginPinCodeEntry.
     private void PasswordEntryTextChanged(object sender, TextChangedEventArgs eventArguments)
     {
-        ((SecureString)GetValue(securePasswordProperty)).PasswordEntered = eventArguments.NewTextValue;
-        ((IRelayCommand)GetValue(pinCodeTextChangedCommandProperty)).Execute(eventArguments.NewTextValue);
+        ((SecureString)GetValue(SecurePasswordProperty)).PasswordEntered = eventArguments.NewTextValue;
+        ((IRelayCommand)GetValue(PinCodeTextChangedCommandProperty)).Execute(eventArguments.NewTextValue);
     }
 
     private void PasswordEntryCompleted(object sender, EventArgs e)
     {
         // Completing with an empty or whitespace PIN raises no command; the text changed command
         // has already run for every keystroke.
-        if (!string.IsNullOrWhiteSpace(((SecureString)GetValue(securePasswordProperty)).PasswordEntered))
+        if (!string.IsNullOrWhiteSpace(((SecureString)GetValue(SecurePasswordProperty)).PasswordEntered))
         {
-            ((IRelayCommand)GetValue(pinCodeCompletedCommandProperty)).Execute(((SecureString)GetValue(securePasswordProperty)).PasswordEntered);
+            ((IRelayCommand)GetValue(PinCodeCompletedCommandProperty)).Execute(((SecureString)GetValue(SecurePasswordProperty)).PasswordEntered);
         }
     }
 }

@@ -5,33 +5,49 @@ namespace AuthenticationClient.Helpers.Controls;
 
 public partial class PopoverView : ContentView
 {
+    public static readonly BindableProperty TitleTextProperty =
+        BindableProperty.Create(nameof(TitleText), typeof(string), typeof(PopoverView), string.Empty, propertyChanged: TitleTextChanged);
+    public static readonly BindableProperty BodyTextProperty =
+        BindableProperty.Create(nameof(BodyText), typeof(string), typeof(PopoverView), string.Empty, propertyChanged: BodyTextChanged);
+    public static readonly BindableProperty LinkTextProperty =
+        BindableProperty.Create(nameof(LinkText), typeof(string), typeof(PopoverView), string.Empty, propertyChanged: LinkTextChanged);
+    public static readonly BindableProperty CloseButtonTapCommandProperty =
+        BindableProperty.Create(nameof(CloseButtonTapCommand), typeof(IRelayCommand), typeof(PopoverView), propertyChanged: CloseButtonCommandChanged);
+    public static readonly BindableProperty LinkTapCommandProperty =
+        BindableProperty.Create(nameof(LinkTapCommand), typeof(IRelayCommand), typeof(PopoverView), propertyChanged: LinkTapCommandChanged);
+
     /// <summary>
-    /// Text properties are write-only from code; the callbacks below do nothing, so display depends
-    /// on bindings in the markup.
+    /// Text properties are set by the page; the callbacks below do nothing, so display depends on
+    /// bindings in the markup.
     /// </summary>
     public string TitleText
     {
-        set { SetValue(titleTextProperty, value); }
+        get { return (string)GetValue(TitleTextProperty); }
+        set { SetValue(TitleTextProperty, value); }
     }
 
     public string BodyText
     {
-        set { SetValue(bodyTextProperty, value); }
+        get { return (string)GetValue(BodyTextProperty); }
+        set { SetValue(BodyTextProperty, value); }
     }
 
     public string LinkText
     {
-        set { SetValue(linkTextProperty, value); }
+        get { return (string)GetValue(LinkTextProperty); }
+        set { SetValue(LinkTextProperty, value); }
     }
 
     public IRelayCommand CloseButtonTapCommand
     {
-        set { SetValue(closeButtonCommandProperty, value); }
+        get { return (IRelayCommand)GetValue(CloseButtonTapCommandProperty); }
+        set { SetValue(CloseButtonTapCommandProperty, value); }
     }
 
     public IRelayCommand LinkTapCommand
     {
-        set { SetValue(linkTapCommandProperty, value); }
+        get { return (IRelayCommand)GetValue(LinkTapCommandProperty); }
+        set { SetValue(LinkTapCommandProperty, value); }
     }
 
     public PopoverView()

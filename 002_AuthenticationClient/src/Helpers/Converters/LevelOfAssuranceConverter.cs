@@ -4,6 +4,8 @@ using System.Globalization;
 
 namespace AuthenticationClient.Helpers.Converters
 {
+    using App = AuthenticationClient.Resources.Languages.App;
+
     /// <summary>
     /// Converts a LevelOfAssuranceType to localized display text. It works one way only, from the
     /// value to the UI.

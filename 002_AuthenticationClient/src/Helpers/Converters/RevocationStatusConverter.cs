@@ -3,6 +3,7 @@ using Common.Models;
 using System.Globalization;
 
 namespace AuthenticationClient.Helpers.Converters;
+using App = AuthenticationClient.Resources.Languages.App;
 
 /// <summary>
 /// Converts a RevocationStatus to localized text. For a revoked credential the Reason decides the

@@ -1,0 +1,9 @@
+namespace AuthenticationClient.Resources.Strings;
+
+/// <summary>
+/// Text of the close button on popovers.
+/// </summary>
+public static class CloseTextResources
+{
+    public const string Close = "Close";
+}
