@@ -89,7 +89,7 @@ public class CardManagementService : ICardManagementService
             try
             {
                 libraries[path] = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, path, AppType.MultiThreaded);
-                logger.LogDebug("Loaded PKCS#11 library {path}", path);
+                logger.LogTrace("Loaded PKCS#11 library {path}", path);
             }
             catch (Exception ex)
             {
