@@ -106,7 +106,7 @@ public partial class App : Application
     private void WindowHandlerChanged(object? sender, EventArgs eventArgs)
     {
         // Only UIKit windows are changed. Any other platform view returns untouched.
-        if ((sender as Window)?.Handler.PlatformView is not UIKit.UIWindow platformWindow) return;
+        if ((sender as Window)?.Handler?.PlatformView is not UIKit.UIWindow platformWindow) return;
 
         // WindowScene or WindowingBehaviors may be null. Then the error is logged and the buttons
         // stay enabled.

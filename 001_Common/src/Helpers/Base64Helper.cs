@@ -7,7 +7,7 @@ public static class Base64Helper {
     public static string Base64Encode (byte[] data) => Convert.ToBase64String(data);
 
     public static List<string> Base64UrlFromBase64Encode (List<string> base64Strings) =>
-        base64Strings.Select(s => Fido2NetLib.Base64Url.Encode(Convert.FromBase64String(s))).ToList();
+        base64Strings.Select(s => s.TrimEnd('=').Replace('+', '-').Replace('/', '_')).ToList();
 
     /// <summary>
     /// Takes base64url and gives the same bytes as standard base64.

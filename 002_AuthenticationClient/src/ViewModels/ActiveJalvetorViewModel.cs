@@ -54,12 +54,17 @@ public partial class ActiveJalvetorViewModel : BaseViewModel, IQueryAttributable
 		WeakReferenceMessenger.Default.Send(new AppActiveTokenChangedMessage(selectedToken));
 	}
 
+	// Choosing another card in the dropdown sends the change and lists that card's certificates.
+	partial void OnActiveTokenInfoChanged(TokenInfo value) => _ = InitializeAsync();
+
 	public async void ApplyQueryAttributes(IDictionary<string, object> query)
     {
         if (query.Count != 0)
         {
             // Both keys must be present once the query is non-empty, or the indexer throws
             // KeyNotFoundException.
+            // Set first, so that setting ActiveTokenInfo is not taken for a choice in the dropdown.
+            previousToken = query["activeTokenInfo"] as TokenInfo;
             this.ActiveTokenInfo = query["activeTokenInfo"] as TokenInfo;
             this.ConnectedTokens = query["connectedTokens"] as List<TokenInfo>;
 

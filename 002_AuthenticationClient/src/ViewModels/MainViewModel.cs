@@ -334,8 +334,8 @@ namespace AuthenticationClient.ViewModels
         }
 
         /// <summary>
-        /// Navigation is marshalled to the main thread. The field is assigned rather than the
-        /// property, so no change notification is raised for ActiveTokenInfo. The next reload keeps
+        /// Navigation is marshalled to the main thread. The property is assigned, so the main
+        /// screen shows the chosen card. The next reload keeps
         /// this token selected because it looks tokens up by serial.
         /// </summary>
         public void Receive(AppActiveTokenChangedMessage message)
@@ -346,7 +346,7 @@ namespace AuthenticationClient.ViewModels
                 await this.NavigatePopToRootAsync();
 
                 this.logger.LogDebug("MainViewModel: received a {message}, refreshing data and updating activeToken", nameof(AppActiveTokenChangedMessage));
-                this.activeTokenInfo = message.GetSelectedToken();
+                this.ActiveTokenInfo = message.GetSelectedToken();
 
                 IsAutomaticallyRedirecting = false;
             });

@@ -1,6 +1,7 @@
 // Stands in for the macOS side of MAUI Essentials (Microsoft.Maui.Essentials on Apple targets), which plain net10.0
 // lacks: preferences kept in a JSON file (NSUserDefaults on macOS), the app's name and version, the device, the
-// network, a browser that records and logs the addresses it is asked to open, and the main thread.
+// network, a browser and a launcher (Finder) that record and log the addresses they are asked to open, and the main
+// thread.
 using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
@@ -28,6 +29,7 @@ internal static class Essentials
         SetHook(typeof(DeviceInfo), "SetCurrent", new DeviceInfoStandIn());
         SetHook(typeof(Connectivity), "SetCurrent", MacHost.Connectivity);
         SetHook(typeof(Browser), "SetDefault", MacHost.Browser);
+        SetHook(typeof(Launcher), "SetDefault", MacHost.Launcher);
         SetHook(typeof(MainThread), "SetCustomImplementation", () => !loop.IsDispatchRequired, (Action<Action>)(action => loop.Dispatch(action)));
     }
 
@@ -242,4 +244,30 @@ internal sealed class BrowserStandIn : IBrowser
         Console.WriteLine($"Browser.OpenAsync {uri}");
         return Task.FromResult(true);
     }
+}
+
+/// <summary>
+/// Opens nothing: records each address (a folder or file to show in Finder) and writes "Launcher.OpenAsync &lt;url&gt;"
+/// to the console.
+/// </summary>
+internal sealed class LauncherStandIn : ILauncher
+{
+    public List<Uri> OpenedUrls { get; } = new();
+
+    public Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(true);
+
+    public Task<bool> OpenAsync(Uri uri)
+    {
+        lock (OpenedUrls)
+        {
+            OpenedUrls.Add(uri);
+        }
+
+        Console.WriteLine($"Launcher.OpenAsync {uri}");
+        return Task.FromResult(true);
+    }
+
+    public Task<bool> OpenAsync(OpenFileRequest request) => OpenAsync(new Uri(request.File!.FullPath));
+
+    public Task<bool> TryOpenAsync(Uri uri) => OpenAsync(uri);
 }

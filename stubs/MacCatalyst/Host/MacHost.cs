@@ -33,6 +33,8 @@ public static class MacHost
 
     internal static BrowserStandIn Browser { get; } = new();
 
+    internal static LauncherStandIn Launcher { get; } = new();
+
     public static MauiApp? MauiApp { get; private set; }
 
     public static Window? Window { get; private set; }
@@ -41,6 +43,11 @@ public static class MacHost
     /// Every address the app asked the browser to open, in order.
     /// </summary>
     public static List<Uri> BrowserUrls => Browser.OpenedUrls;
+
+    /// <summary>
+    /// Every folder or file the app asked the launcher (Finder) to open, in order.
+    /// </summary>
+    public static List<Uri> LauncherUrls => Launcher.OpenedUrls;
 
     /// <summary>
     /// The system menus the delegate's BuildMenu removed ("com.apple.menu.file", ...).

@@ -151,7 +151,7 @@ public partial class PinCodeEntryView : ContentView
     private void PasswordEntryTextChanged(object sender, TextChangedEventArgs eventArguments)
     {
         ((SecureString)GetValue(SecurePasswordProperty)).PasswordEntered = eventArguments.NewTextValue;
-        ((IRelayCommand)GetValue(PinCodeTextChangedCommandProperty)).Execute(eventArguments.NewTextValue);
+        ((IRelayCommand)GetValue(PinCodeTextChangedCommandProperty))?.Execute(eventArguments.NewTextValue);
     }
 
     private void PasswordEntryCompleted(object sender, EventArgs e)
