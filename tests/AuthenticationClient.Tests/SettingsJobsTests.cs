@@ -78,6 +78,8 @@ public class SettingsJobsTests(AppFixture app)
             var list = MacHost.Invoke(() => Shell.Current.Navigation.ModalStack.Last().GetVisualTreeDescendants().OfType<ListView>().Single());
             Assert.Equal(Main.ConnectedTokens, list.ItemsSource);
             MacHost.Invoke(() => list.SelectedItem = bertil);
+            await WaitUntilAsync(() => dropdown.ToggleImage == "chevron_down.png", "the dropdown to close");
+            await MacHost.InvokeAsync(() => Task.Delay(200));
 
             await WaitForPageAsync<MainPage>();
             await WaitUntilAsync(() => Main.ActiveTokenInfo == bertil, "Bertil's card to be the active card");

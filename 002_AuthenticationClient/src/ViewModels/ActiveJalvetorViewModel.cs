@@ -91,9 +91,9 @@ public partial class ActiveJalvetorViewModel : BaseViewModel, IQueryAttributable
 
 		if (activeTokenInfo != null)
         {
-            // A fresh list replaces the old one, so the view is notified once, before items are
-            // added.
-            TokenContent = new List<CredentialInfo>();
+            // A fresh list is filled and then replaces the old one, so the view is notified once,
+            // with the items in.
+            var tokenContent = new List<CredentialInfo>();
 
             foreach (var pinCertList in activeTokenInfo.Certificates)
             {
@@ -117,6 +117,8 @@ public partial class ActiveJalvetorViewModel : BaseViewModel, IQueryAttributable
                     });
                 }
             }
+
+            TokenContent = tokenContent;
         }
     }
 }
