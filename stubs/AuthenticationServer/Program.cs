@@ -149,7 +149,10 @@ app.MapPost("/api/auth/v1/start", IResult (StartRequest request, HttpContext ctx
         if (string.IsNullOrEmpty(request.AutoStartToken)
             || !state.Orders.TryGetValue(request.AutoStartToken, out var order)
             || order.State is not ("pending" or "started"))
+        {
+            ctx.Items["note"] = "no pending order for " + request.AutoStartToken;
             return Results.NoContent();
+        }
 
         order.State = "started";
         order.Challenge = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));

@@ -45,6 +45,9 @@ public sealed class AppFixture : IDisposable
 
     public HttpClient Server { get; } = new() { BaseAddress = new Uri("http://127.0.0.1:5084") };
 
+    /// <summary>The server stand-in's console, a line a request with its outcome.</summary>
+    public List<string> ServerLines { get; } = [];
+
     public AppFixture()
     {
         // The PKCS#11 library reads SOFTHSM2_CONF with getenv; scripts started from here get the managed copy.
@@ -232,6 +235,11 @@ public sealed class AppFixture : IDisposable
             RedirectStandardError = true,
         };
         server = Process.Start(start)!;
+        server.OutputDataReceived += (_, e) =>
+        {
+            lock (ServerLines)
+                ServerLines.Add(e.Data ?? "");
+        };
         server.BeginOutputReadLine();
         server.BeginErrorReadLine();
         WaitUntilAsync(() =>

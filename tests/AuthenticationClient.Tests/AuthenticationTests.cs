@@ -78,8 +78,9 @@ public class AuthenticationTests(AppFixture app)
         try
         {
             // With the environment switcher off the failure (AuthFailed) leaves the main screen as it is.
+            var checks = LinkChecks();
             MacHost.OpenUrl("jalvetor://authenticate?autostarttoken=no-such-order");
-            await WaitUntilAsync(() => Main.IsBusy, "the app to check the link");
+            await WaitUntilAsync(() => LinkChecks() > checks, "the app to check the link on the server");
             await WaitIdleAsync();
             Assert.IsType<MainPage>(CurrentPage);
             Assert.Equal(GenericMessageState.None, Main.CurrentMessageState);
@@ -105,6 +106,13 @@ public class AuthenticationTests(AppFixture app)
 
         Assert.Contains("page=AuthenticationPage", RunAppAgain(link: $"jalvetor://authenticate?autostarttoken={token}"));
         Assert.Equal("started", await OrderStateAsync(token));
+    }
+
+    /// <summary>How often the server stand-in has answered a start request for the link's token with no order.</summary>
+    private int LinkChecks()
+    {
+        lock (app.ServerLines)
+            return app.ServerLines.Count(line => line.EndsWith("no pending order for no-such-order"));
     }
 
     private async Task<string> OrderAsync(string kind, string name, string message) =>

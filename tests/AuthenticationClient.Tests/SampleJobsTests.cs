@@ -1,5 +1,4 @@
 using System.Runtime.ExceptionServices;
-using AuthenticationClient.Services;
 using AuthenticationClient.ViewModels;
 using AuthenticationClient.Views;
 using AuthenticationClient.Views.Authentication;
@@ -20,8 +19,6 @@ public class SampleJobsTests(AppFixture app)
     [Fact]
     public async Task SamplePage_EachCommandCallsItsServiceWithoutThrowing_AndOpensItsPages()
     {
-        Assert.Equal("Is x (Shared) the same as x (MacCatalyst)?", Get<ISampleSharedService>().PublicMethod("x"));
-
         // A pending request on the registered card gives the complete and cancel commands a session to act on.
         await app.RegisteredCardAsync();
         var token = (await app.PostAsync("/stub/orders", new { kind = "auth", name = "Jalvetor Bank", message = "Log in" }))

@@ -11,10 +11,4 @@ public interface IConfigurationService
     Task<GetConfigurationResult> GetConfigurationAsync();
 
     Task<List<UserMessage>?> GetMessagesAsync();
-
-    Task<CheckPinCodeResult> CheckPinCodeAsync(string pinClientHashed, CancellationToken cancellationToken);
-
-    Task<UpdatePinCodeResult> UpdatePinCodeAsync(string pinClientHashed, string newPinClientHashed, CancellationToken cancellationToken);
-
-    Task<bool> UpdateBiometricAuthSecretAsync(string pinClientHashed, string pinServerHashed, CancellationToken cancellationToken);
 }

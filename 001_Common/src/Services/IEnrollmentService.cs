@@ -5,7 +5,5 @@ namespace Common.Services;
 
 public interface IEnrollmentService
 {
-    Task<EnrollmentSessionResult> ValidateActivationCodeAsync(string personId, string? activationCode, CancellationToken cancellationToken);
-
     Task<EnrollmentRegisterResult> ActivateCertificateAsync(X509Certificate2? certificate, ISignatureHelper signatureHelper, CancellationToken cancellationToken);
 }

@@ -6,7 +6,5 @@ namespace AuthenticationClient.Services
     public interface IMenuService
     {
         Task InitializeMenuAsync(ContentPage contentPage);
-
-        Task RefreshMenuAsync();
     }
 }
