@@ -2,7 +2,7 @@
 // can't be had here. It keeps everything in memory and computes each answer from what it is sent:
 // a signed configuration JWT, version check, messages, certificate status, FIDO2 registration
 // (ra connect/activate) and authentication (auth start/complete/cancel), plus a /stub side channel
-// for runs and tests (orders, revocations, messages, configuration and version overrides, reset).
+// for runs and tests (orders, revocations, messages, configuration overrides, minimum versions, reset).
 // Start: dotnet run --project stubs/AuthenticationServer -- --urls http://127.0.0.1:5081
 using System.Buffers.Text;
 using System.Formats.Cbor;
@@ -14,6 +14,7 @@ using System.Text.Json.Nodes;
 using AuthenticationServer;
 using Fido2NetLib;
 using Fido2NetLib.Objects;
+using Version = System.Version;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
@@ -50,9 +51,11 @@ app.MapGet("/api/client-configuration/v2/config", (string? hash) =>
         return Results.Json(new { config = unchanged ? "" : state.ConfigJwt, hash = state.ConfigHash });
     }
 });
-app.MapGet("/api/version-check/v2/valid", () =>
+app.MapGet("/api/version-check/v2/valid", (string? appVersion, string? osVersion) =>
 {
-    lock (state) return Results.Json(state.Version);
+    lock (state)
+        return Results.Json(new VersionAnswer(
+            AtLeast(osVersion, state.MinOsVersion), AtLeast(appVersion, state.MinAppVersion)));
 });
 app.MapGet("/api/client-messages/v1/messages", (string? platform) =>
 {
@@ -254,10 +257,12 @@ app.MapPost("/stub/config", (ConfigSettings overrides) =>
         return Results.Json(new { config = state.ConfigJwt, hash = state.ConfigHash });
     }
 });
-app.MapPost("/stub/version", (VersionAnswer version) =>
+app.MapPost("/stub/version", (MinimumVersions minimums) =>
 {
-    lock (state) state.Version = version;
-    return Results.Json(version);
+    // A minimum left out is met by any version; one that can't be read is a bad request.
+    var (minApp, minOs) = (Version.Parse(minimums.MinAppVersion ?? "0.0"), Version.Parse(minimums.MinOsVersion ?? "0.0"));
+    lock (state) (state.MinAppVersion, state.MinOsVersion) = (minApp, minOs);
+    return Results.Json(minimums);
 });
 app.MapGet("/stub/registrations", () =>
 {
@@ -271,6 +276,9 @@ app.MapPost("/stub/reset", () =>
 
 app.Run();
 
+// A version that can't be read is not allowed.
+static bool AtLeast(string? sent, Version minimum) => Version.TryParse(sent, out var version) && version >= minimum;
+
 namespace AuthenticationServer
 {
     record CertificatesRequest(string[]? Certificates);
@@ -282,6 +290,7 @@ namespace AuthenticationServer
     record RevokeRequest(string Thumbprint);
     record UserMessage(string Title, string Message);
     record VersionAnswer(bool AllowOsVersion, bool AllowAppVersion);
+    record MinimumVersions(string? MinAppVersion, string? MinOsVersion);
     record ConfigSettings(int? MinPinLength, int? MaxPinLength, string[]? Trusted, string? CertExpirationNotice, string? ConfigurationExpirationTimespan);
 
     class Order(string autoStartToken, string id, string kind, string name, string message)
@@ -301,7 +310,7 @@ namespace AuthenticationServer
 
         public ConfigSettings Settings = DefaultSettings;
         public string ConfigJwt = "", ConfigHash = "";
-        public VersionAnswer Version = new(true, true);
+        public Version MinAppVersion = new(0, 0), MinOsVersion = new(0, 0);
         public List<UserMessage> Messages = [];
         public Dictionary<string, string> Enrollments = [];
         public Dictionary<string, X509Certificate2> Registrations = [];
@@ -316,7 +325,7 @@ namespace AuthenticationServer
 
         public void Reset()
         {
-            Version = new(true, true);
+            (MinAppVersion, MinOsVersion) = (new(0, 0), new(0, 0));
             Messages = [];
             Enrollments.Clear();
             Registrations.Clear();

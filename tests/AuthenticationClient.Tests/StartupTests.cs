@@ -4,6 +4,8 @@ using AuthenticationClient.Helpers;
 using AuthenticationClient.Views;
 using Common.Services;
 using MacCatalyst;
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Devices;
 using Microsoft.Maui.Networking;
 using Tokens.Models;
 using Xunit;
@@ -37,11 +39,12 @@ public class StartupTests(AppFixture app)
         string? foreignServer = null;
         try
         {
-            await app.PostAsync("/stub/version", new { allowOsVersion = true, allowAppVersion = false });
+            // Minimums one major version above the app's version and the OS version the host reports.
+            await app.PostAsync("/stub/version", new { minAppVersion = $"{AppInfo.Current.Version.Major + 1}.0" });
             Assert.Equal(GenericMessageState.AppInvalidAppVersion, await ReloadStateAsync());
-            await app.PostAsync("/stub/version", new { allowOsVersion = false, allowAppVersion = true });
+            await app.PostAsync("/stub/version", new { minOsVersion = $"{DeviceInfo.Current.Version.Major + 1}.0" });
             Assert.Equal(GenericMessageState.AppInvalidOsVersion, await ReloadStateAsync());
-            await app.PostAsync("/stub/version", new { allowOsVersion = true, allowAppVersion = true });
+            await app.PostAsync("/stub/version", new { });
 
             MacHost.NetworkAccess = NetworkAccess.None;
             Assert.Equal(GenericMessageState.GenericNoNetworkConnection, await ReloadStateAsync());

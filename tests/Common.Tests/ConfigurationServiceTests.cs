@@ -60,7 +60,7 @@ public class ConfigurationServiceTests : IAsyncLifetime
     [Fact]
     public async Task CheckVersionInfo_ReportsWhatTheServerAllows()
     {
-        await server.PostAsync<object>("/stub/version", new { allowOsVersion = false, allowAppVersion = true });
+        await server.PostAsync<object>("/stub/version", new { minOsVersion = "16.0", minAppVersion = "1.0" });
 
         var result = await Service(ConfigSigner).CheckVersionInfoAsync();
 
