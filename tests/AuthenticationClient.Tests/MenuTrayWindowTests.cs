@@ -48,6 +48,10 @@ public class MenuTrayWindowTests(AppFixture app)
             await WaitUntilAsync(() => ReadLog().Contains(marker), "the log line");
             await ClickAsync(AppResources.Menu_Options, AppResources.Menu_Options_Debugging, AppResources.Menu_Options_DebuggingClearLogs);
             Assert.DoesNotContain(marker, ReadLog());
+
+            var after = Log(LogLevel.Information);
+            await WaitUntilAsync(() => ReadLog().Contains(after), "the log line after clearing");
+            Assert.DoesNotContain("\0", ReadLog(), StringComparison.Ordinal);
         }
         finally
         {

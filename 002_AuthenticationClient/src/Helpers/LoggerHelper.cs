@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
+using Serilog;
 using Serilog.Core;
 using Serilog.Events;
 using ILogger = Microsoft.Extensions.Logging.ILogger;
@@ -9,16 +10,16 @@ namespace AuthenticationClient.Helpers;
 /// <summary>
 /// The app's logger and the debug switch of the Serilog log. Configuration/logconfiguration.json
 /// passes every event through DebugModeFilter, which lets Debug and Verbose events through only in
-/// debug mode, and names the log file that the menu shows and clears.
+/// debug mode, writes them to the log file through FileSink, and names that file under LogFile:Path
+/// for the sink and for the menu, which shows and clears it.
 /// </summary>
 public static class LoggerHelper
 {
     private const string LogConfigurationFilePath = "Configuration/logconfiguration.json";
-    private const string SinksSectionName = "Serilog:WriteTo";
-    private const string FileSinkName = "File";
-    private const string FileSinkPathKey = "Args:path";
+    private const string LogFilePathKey = "LogFile:Path";
 
     private static readonly LoggingLevelSwitch levelSwitch = new(LogEventLevel.Information);
+    private static readonly LogFileSink logFileSink = new();
 
     public static ILogger? Logger { get; set; }
 
@@ -26,6 +27,11 @@ public static class LoggerHelper
     /// Referenced from the Filter section of logconfiguration.json.
     /// </summary>
     public static ILogEventFilter DebugModeFilter { get; } = new LevelSwitchFilter();
+
+    /// <summary>
+    /// Referenced from the WriteTo section of logconfiguration.json.
+    /// </summary>
+    public static ILogEventSink FileSink => logFileSink;
 
     public static void ToggleDebugMode(bool enabled)
     {
@@ -60,7 +66,8 @@ public static class LoggerHelper
     }
 
     /// <summary>
-    /// Empties the log file in place, so the file sink (opened shared) goes on writing to it.
+    /// Empties the log file. The file sink closes it first and opens it again for the next event,
+    /// so the lines logged after this are written from the start of the file.
     /// </summary>
     public static void ClearLogFile()
     {
@@ -68,8 +75,7 @@ public static class LoggerHelper
 
         try
         {
-            using FileStream logFile = new(logFilePath, FileMode.Open, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
-            logFile.SetLength(0);
+            logFileSink.Clear(logFilePath);
         }
         catch (Exception ex)
         {
@@ -81,12 +87,12 @@ public static class LoggerHelper
     }
 
     /// <summary>
-    /// The path the File sink of logconfiguration.json writes to, resolved as the sink resolves it.
+    /// The full path of the log file that logconfiguration.json names.
     /// </summary>
     private static string GetLogFilePath()
     {
         IConfiguration logConfiguration = new ConfigurationBuilder().AddJsonFile(Path.GetFullPath(LogConfigurationFilePath)).Build();
-        string path = logConfiguration.GetSection(SinksSectionName).GetChildren().First(sink => sink["Name"] == FileSinkName)[FileSinkPathKey]!;
+        string path = logConfiguration[LogFilePathKey]!;
 
         return Path.GetFullPath(Environment.ExpandEnvironmentVariables(path));
     }
@@ -94,5 +100,42 @@ public static class LoggerHelper
     private sealed class LevelSwitchFilter : ILogEventFilter
     {
         public bool IsEnabled(LogEvent logEvent) => logEvent.Level >= levelSwitch.MinimumLevel;
+    }
+
+    /// <summary>
+    /// Writes each event through a shared Serilog file logger, which it creates when it first needs
+    /// one. The events reach it already filtered, so that logger lets every level through.
+    /// </summary>
+    private sealed class LogFileSink : ILogEventSink
+    {
+        private readonly object fileLock = new();
+        private Serilog.Core.Logger? fileLogger;
+
+        public void Emit(LogEvent logEvent)
+        {
+            lock (fileLock)
+            {
+                fileLogger ??= new LoggerConfiguration()
+                    .MinimumLevel.Verbose()
+                    .WriteTo.File(GetLogFilePath(), shared: true)
+                    .CreateLogger();
+                fileLogger.Write(logEvent);
+            }
+        }
+
+        /// <summary>
+        /// Closes the file, if open, and empties it; the next event opens it again.
+        /// </summary>
+        public void Clear(string logFilePath)
+        {
+            lock (fileLock)
+            {
+                fileLogger?.Dispose();
+                fileLogger = null;
+
+                using FileStream logFile = new(logFilePath, FileMode.Open, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
+                logFile.SetLength(0);
+            }
+        }
     }
 }
