@@ -49,8 +49,7 @@ public class MenuTrayWindowTests(AppFixture app)
             await ClickAsync(AppResources.Menu_Options, AppResources.Menu_Options_Debugging, AppResources.Menu_Options_DebuggingClearLogs);
             Assert.DoesNotContain(marker, ReadLog());
 
-            var after = Log(LogLevel.Information);
-            await WaitUntilAsync(() => ReadLog().Contains(after), "the log line after clearing");
+            Assert.True(await LogsAsync(LogLevel.Information));
             Assert.DoesNotContain("\0", ReadLog(), StringComparison.Ordinal);
         }
         finally
