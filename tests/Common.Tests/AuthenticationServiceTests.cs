@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Json;
 using Common.Api;
 using Common.Helpers;
@@ -79,6 +80,27 @@ public class AuthenticationServiceTests : IAsyncLifetime
         Assert.Equal([CredentialId], service.GetAuthRequestAllowedCredentialIds());
 
         var completed = await service.CompleteAuthRequestAsync(card.Certificate, card, CancellationToken.None);
+
+        Assert.Equal(AuthenticationSessionResult.SessionCompleted, completed);
+        Assert.Equal("done", await OrderStateAsync(token));
+    }
+
+    [Fact]
+    public async Task CompleteAnsweredWithNoContent_CompletesTheRequest()
+    {
+        await RegisterCardAsync();
+        var (token, _) = await CreateOrderAsync("auth");
+        var noContent = new AnsweringHttp(async (request, _, server) =>
+        {
+            var response = await server();
+            return request.RequestUri!.AbsolutePath.EndsWith("/complete") && response.IsSuccessStatusCode
+                ? new HttpResponseMessage(HttpStatusCode.NoContent)
+                : response;
+        });
+        var noContentService = new AuthenticationService(noContent, preferences, NullLogger.Instance);
+        await noContentService.CheckPendingRequestsAsync(token, CredentialId, CancellationToken.None);
+
+        var completed = await noContentService.CompleteAuthRequestAsync(card.Certificate, card, CancellationToken.None);
 
         Assert.Equal(AuthenticationSessionResult.SessionCompleted, completed);
         Assert.Equal("done", await OrderStateAsync(token));

@@ -1,6 +1,8 @@
+using System.Net;
 using System.Net.Http.Json;
 using Common.Api;
 using Common.Helpers;
+using Common.Models.Api;
 using Common.Services;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
@@ -46,5 +48,24 @@ public class EnrollmentServiceTests : IAsyncLifetime
         var result = await service.ValidateActivationCodeAsync(personId, null, CancellationToken.None);
 
         Assert.Equal(expected, result);
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task Connect_ATimeoutIsNetworkOffline_ARejectionWithoutSubStatusKeepsItsMessage(bool timesOut)
+    {
+        var http = new AnsweringHttp(async (_, cancellationToken, _) =>
+        {
+            if (timesOut)
+                await Task.Delay(Timeout.Infinite, cancellationToken);
+            return new HttpResponseMessage(HttpStatusCode.BadRequest) { Content = new StringContent("{\"messages\":[\"activation closed\"]}") };
+        }, TimeSpan.FromMilliseconds(300));
+
+        var status = (await new ApiEnrollment(http, NullLogger.Instance).ValidateActivationCodeAsync("197001011234", null!, CancellationToken.None)).ApiStatus;
+
+        Assert.Equal(timesOut ? ApiStatus.ApiSubStatusCode.NetworkOffline : ApiStatus.ApiSubStatusCode.Undefined, status.SubStatusCode);
+        if (!timesOut)
+            Assert.Equal("activation closed", status.Message);
     }
 }

@@ -149,11 +149,10 @@ public class ApiAuthentication : ApiHandler
 		switch (response.StatusCode)
 		{
 			case System.Net.HttpStatusCode.OK:
-			// A 204 body is also passed to the deserializer here, so the message stays empty only
-			// when that body parses to an object with no message.
+			// A 204 has an empty body, which is not parsed, so its message stays empty.
 			case System.Net.HttpStatusCode.NoContent:
 				string input = await response.Content.ReadAsStringAsync();
-				MessageResponse? messageResponse = JsonSerializer.Deserialize<MessageResponse>(input);
+				MessageResponse? messageResponse = string.IsNullOrEmpty(input) ? null : JsonSerializer.Deserialize<MessageResponse>(input);
 				result.StatusCode = ApiStatus.ApiStatusCode.Success;
 				result.HttpStatusCode = response.StatusCode;
 				result.Message = messageResponse?.Message ?? string.Empty;

@@ -137,7 +137,7 @@ public class ApiConfiguration : ApiHandler
 
         // The platform is sent upper-cased, so "ios" and "iOS" give the same query; a null
         // platform throws here before any request is made.
-        var urlFormat = new[] { System.Uri.EscapeDataString(osPlatform.ToUpper()) };
+        var urlFormat = new[] { System.Uri.EscapeDataString(osPlatform.ToUpperInvariant()) };
         logger.LogDebug("GetMessages, Calling backend");
 
         string completeUrl = GetCompleteConfigurationUrl("/api/client-messages/v1/messages?platform={0}", urlFormat);

@@ -70,9 +70,8 @@ public class ApiEnrollment : ApiHandler {
                     var apierror = JsonSerializer.Deserialize<ExtendedApiError>(sjd);
                     apiStatus.StatusCode = ApiStatus.ApiStatusCode.Error;
                     apiStatus.HttpStatusCode = response.StatusCode;
-                    // If the body has no sub status, the null-forgiving cast to a value enum
-                    // throws. That throw is then reported through the catch path as well.
-                    apiStatus.SubStatusCode = (ApiStatus.ApiSubStatusCode)apierror?.SubStatus?.Code!;
+                    // A body without a sub status leaves the sub status Undefined.
+                    apiStatus.SubStatusCode = (ApiStatus.ApiSubStatusCode)(apierror?.SubStatus?.Code ?? 0);
                     apiStatus.Message = apierror?.Messages?.FirstOrDefault() ?? string.Empty;
                     break;
             }

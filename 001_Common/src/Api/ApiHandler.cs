@@ -39,9 +39,10 @@ public abstract class ApiHandler {
     public ApiHandler (IHttpClientHelper httpClientHelper, ILogger logger) {
         client = httpClientHelper.HttpClient;
         this.logger = logger;
-        // The correlation header is added to the shared client's default headers at construction.
-        // It goes out on every later request from that client, and building another handler adds
-        // it again.
+        // The correlation header is set on the shared client's default headers at construction.
+        // It goes out on every later request from that client, until another handler replaces it
+        // with the current transaction id, or removes it when there is none.
+        client.DefaultRequestHeaders.Remove(HeaderCorrelationId);
         if (!String.IsNullOrEmpty(CurrentTransactionId)) {
             client.DefaultRequestHeaders.Add(HeaderCorrelationId, CurrentTransactionId);
         }
@@ -141,10 +142,11 @@ public abstract class ApiHandler {
     public static (ApiExceptionReason ExReason, string Message, string ServerUrl) GetExceptionReason (Exception ex) {
         switch (ex) {
             case TaskCanceledException:
-                // HttpClient reports its own timeout as a TaskCanceledException. An inner IO or
-                // socket exception marks that case; with no such inner exception, it is treated as
-                // a real cancellation.
+                // HttpClient reports its own timeout as a TaskCanceledException. An inner timeout,
+                // IO or socket exception marks that case; with no such inner exception, it is
+                // treated as a real cancellation.
                 switch (ex.InnerException) {
+                    case TimeoutException:
                     case IOException:
                         return (ApiExceptionReason.Timeout, ApiTimeout, LastUsedServerUrl);
                     case SocketException socketException:

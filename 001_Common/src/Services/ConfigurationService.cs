@@ -42,7 +42,7 @@ public class ConfigurationService : IConfigurationService
     /// </summary>
     public async Task<CheckVersionResult> CheckVersionInfoAsync()
     {
-        var osName = PlatformHelper.OSName.ToUpper();
+        var osName = PlatformHelper.OSName.ToUpperInvariant();
         var osVersion = PlatformHelper.OSVersion;
         var appVersion = VersionTracking.CurrentVersion;
         var deviceIdiom = DeviceInfo.Idiom.ToString().ToUpper();
@@ -177,7 +177,7 @@ public class ConfigurationService : IConfigurationService
     {
         logger.LogDebug("Retrieving messages");
 
-        var os = PlatformHelper.OSName.ToUpper();
+        var os = PlatformHelper.OSName.ToUpperInvariant();
         var apiConf = new ApiConfiguration(httpClientHelper, logger, localConfigurationService.AuthenticationBaseUrl);
         
         var apiResult = await apiConf.GetMessages(os);

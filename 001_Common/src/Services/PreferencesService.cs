@@ -537,7 +537,7 @@ namespace Common.Services
             {
                 var json = Preferences.Get(HiddenMessageHashesKey, string.Empty);
 
-                if (json != null)
+                if (!string.IsNullOrEmpty(json))
                 {
                     messages = JsonSerializer.Deserialize<Dictionary<string, DateTime>>(json);
                 }
