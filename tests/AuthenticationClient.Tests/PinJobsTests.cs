@@ -60,6 +60,34 @@ public class PinJobsTests(AppFixture app)
     }
 
     [Fact]
+    public async Task ChangePin_NewPinTheCardRefuses_ShowsTheCardErrorAndChangesNothing()
+    {
+        await app.RegisteredCardAsync();
+        try
+        {
+            // The configuration allows a three-digit PIN; the card takes no PIN shorter than four.
+            await app.PostAsync("/stub/config", new { minPinLength = 3 });
+            await ReloadAsync();
+            var viewModel = await ChangePinPageAsync();
+            await EnterAsync(Pin, "currentPinCodeEntryView");
+            await EnterAsync("123", "newPinCodeEntryView");
+            await EnterAsync("123", "repeatPinCodeEntryView");
+            await PressAsync(viewModel.ExecutePinChangeCommand);
+
+            Assert.IsType<ChangePin1Page>(CurrentPage);
+            Assert.True(viewModel.NewPinHasErrors);
+            Assert.Equal(AppResources.General_UnexpectedCardError, viewModel.NewPinErrorMessage);
+            Assert.Null(Login(Pin));
+        }
+        finally
+        {
+            await app.ResetServerAsync();
+            await MakeCardAsync();
+            await ReloadAsync();
+        }
+    }
+
+    [Fact]
     public async Task ChangePin_PinsOutsideTheRules_AreRefused()
     {
         await app.RegisteredCardAsync();

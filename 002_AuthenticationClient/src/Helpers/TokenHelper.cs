@@ -157,12 +157,14 @@ public class TokenHelper
         }
         catch (Pkcs11Exception ex)
         {
-            // Only CKR_PIN_INVALID produces a message. Any other Pkcs11Exception is swallowed and
-            // the method returns null, the same as on success.
+            // CKR_PIN_INVALID has its own message; any other card error gets the general one.
             if (ex.RV == CKR.CKR_PIN_INVALID)
             {
                 return App.PIN_Code_Invalid_Text;
             }
+
+            logger?.LogError(ex, "Change PIN failed, Unexpected card error");
+            return App.General_UnexpectedCardError;
         }
 
         return null;
@@ -209,11 +211,15 @@ public class TokenHelper
                     displayGeneralError = true;
                     errorMessage = App.Unblock_PIN1_Invalid_PUK_Or_PIN;
                     break;
-                // Result codes not listed here leave the message null, so the caller sees the same
-                // result as a success.
                 case CKR.CKR_PIN_LEN_RANGE:
                     logger?.LogDebug("Unlocking PIN failed, PUK bad length");
                     errorMessage = App.PUK_Bad_Length;
+                    break;
+                // Any other result code is shown as the general card error.
+                default:
+                    logger?.LogDebug("Unlock PIN failed, Unexpected card error");
+                    displayGeneralError = true;
+                    errorMessage = App.General_UnexpectedCardError;
                     break;
             }
         }

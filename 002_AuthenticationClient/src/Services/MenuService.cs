@@ -41,9 +41,9 @@ namespace AuthenticationClient.Services
 
         public async Task InitializeMenuAsync(ContentPage contentPage)
         {
-            // The work is queued on the dispatcher and not awaited, so the returned task completes
-            // before the menu exists and errors inside the lambda never reach the caller.
-            Application.Current.Dispatcher.Dispatch(async () =>
+            // The work is queued on the dispatcher; the returned task completes when the menu exists,
+            // and errors inside the lambda reach the caller.
+            await Application.Current.Dispatcher.DispatchAsync(async () =>
             { 
                 logger.LogDebug("MenuService InitializeMenuAsync start");
 

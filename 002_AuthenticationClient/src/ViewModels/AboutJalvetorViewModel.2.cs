@@ -3,7 +3,7 @@ using Common.Constants;
 
 namespace AuthenticationClient.ViewModels;
 
-public class AboutJalvetorViewModel : BaseViewModel
+public partial class AboutJalvetorViewModel : BaseViewModel
 {
     private readonly IAppConfiguration appConfiguration;
 

@@ -135,7 +135,7 @@ IRecipient<AppActiveTokenChangedMessage>
     private void SetCurrentStatusText()
     {
         // If Request or Response has error, show footer error message
-        if (_messageState == GenericMessageState.Info && string.IsNullOrWhiteSpace(_messageFooter) == false)
+        if (_messageState == GenericMessageState.Error && string.IsNullOrWhiteSpace(_messageFooter) == false)
             SetMessageState(GenericMessageState.Error, _messageFooter ?? "");
 
         // No active token: the button and text depend on how many cards are connected; a

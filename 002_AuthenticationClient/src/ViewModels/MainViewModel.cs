@@ -117,10 +117,10 @@ namespace AuthenticationClient.ViewModels
 
         private bool isInitialized;
         /// <summary>
-        /// Used together with isProcessingCard to run card reloads one at a time. Set followed by
-        /// Reset releases a waiting TokensChanged handler.
+        /// Runs card reloads one at a time: signalled while no reload runs. A TokensChanged handler
+        /// takes the signal (the event resets itself) and its reload sets it again when it ends.
         /// </summary>
-        private readonly EventWaitHandle cardProcessingWaitHandle = new ManualResetEvent(false);
+        private readonly EventWaitHandle cardProcessingWaitHandle = new AutoResetEvent(true);
         private bool focusedTasksPerformedFirstTime;
         private bool isProcessingCard;
 
@@ -837,7 +837,7 @@ namespace AuthenticationClient.ViewModels
                     // Math.Round uses banker's rounding. For example, 12.6 days becomes 13, 0.4
                     // days becomes 0, and 2.5 days becomes 2.
                     GenericMessageView.DaysToExpire = (int)Math.Round((tokenInfo.ExpireDate - DateTime.Now).TotalDays);
-                    GenericMessageView.DateExpired = latestExpireDate;
+                    GenericMessageView.DateExpired = tokenInfo.ExpireDate;
 
                     this.SetMessageState(GenericMessageState.CredentialExpiresSoon);
                     return false;
@@ -909,7 +909,7 @@ namespace AuthenticationClient.ViewModels
 
                 Dictionary<string, CertificateStatus> certStatuses = await certificateService.CheckRevocationStatusAsync(certificatesToCheck);
 
-                if (certStatuses.Values.Any(s => s.RevocationStatus.Status == CredentialStatus.NotExecuted))
+                if (certStatuses != null && certStatuses.Values.Any(s => s.RevocationStatus.Status == CredentialStatus.NotExecuted))
                 {
                     logger.LogDebug("Revocation status for at least one credential was not executed by authentication service: {baseUrl}", localConfigurationService.AuthenticationBaseUrl);
                 }
@@ -971,7 +971,7 @@ namespace AuthenticationClient.ViewModels
                     validCertificates[indata] = cert;
                 }
 
-                if (certificates.Count > 0)
+                if (certificates.Values.Any(certificateList => certificateList.Count > 0))
                 {
                     logger.LogDebug("Adding connected token with S/N: {serialNumber}", tokenSerialNumber);
                     TokenInfo tokenInfo = new TokenInfo
@@ -981,7 +981,7 @@ namespace AuthenticationClient.ViewModels
                         TokenSerialNumber = tokenSerialNumber,
                         Certificates = certificates,
                         CredentialIds = validCertificates,
-                        PersonDisplayName = personDisplayName ?? token.GetSerialNumber(),
+                        PersonDisplayName = string.IsNullOrEmpty(personDisplayName) ? token.GetSerialNumber() : personDisplayName,
                         CertificateStatuses = certStatuses,
                     };
 
@@ -1067,14 +1067,12 @@ namespace AuthenticationClient.ViewModels
             if (isProcessingCard)
             {
                 logger.LogDebug("TokensChanged - waiting for previous card processing to end");
-                // Set followed by Reset releases the threads already waiting and then returns the
-                // event to unsignalled. Resetting here as well leaves the event unsignalled before
-                // this handler starts its own run.
-                _ = cardProcessingWaitHandle.WaitOne();
-                _ = cardProcessingWaitHandle.Reset();
-
-                logger.LogDebug("TokensChanged - Previous card processing has ended, now continuing");
             }
+
+            // Taking the signal waits for a reload that is still running, and returns at once when
+            // the last one has already ended, however close to this check that was.
+            _ = cardProcessingWaitHandle.WaitOne();
+            logger.LogDebug("TokensChanged - Previous card processing has ended, now continuing");
 
             isProcessingCard = true;
 
@@ -1082,56 +1080,49 @@ namespace AuthenticationClient.ViewModels
             // is not awaited, so the reload below can start before the pop to root has finished.
             Task.Run(async () =>
             {
-                logger.LogDebug("TokensChanged - Loading tokens and processing them");
-
-                // Ensure user starts at the main page in case they are on a different one
-                if (!CurrentPageIsMainPage())
+                try
                 {
-                    MainThread.BeginInvokeOnMainThread(async () =>
+                    logger.LogDebug("TokensChanged - Loading tokens and processing them");
+
+                    // Ensure user starts at the main page in case they are on a different one
+                    if (!CurrentPageIsMainPage())
                     {
-                        IsAutomaticallyRedirecting = true;
-                        await Shell.Current.Navigation.PopToRootAsync();
-                    });
+                        MainThread.BeginInvokeOnMainThread(async () =>
+                        {
+                            IsAutomaticallyRedirecting = true;
+                            await Shell.Current.Navigation.PopToRootAsync();
+                        });
+                    }
+
+                    CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
+                    CancellationToken cancellationToken = cancellationTokenSource.Token;
+
+                    IsBusy = true;
+                    SetCurrentStatusText();
+
+                    if (!await ReloadTokensAsync(cancellationToken))
+                    {
+                        IsBusy = false;
+                        return;
+                    }
+
+                    if (!await ProcessActiveTokenAsync(cancellationToken))
+                    {
+                        IsBusy = false;
+                        return;
+                    }
+
+                    IsBusy = false;
+                    SetCurrentStatusText();
                 }
-
-                CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
-                CancellationToken cancellationToken = cancellationTokenSource.Token;
-
-                IsBusy = true;
-                SetCurrentStatusText();
-
-                // Every exit from this task must clear isProcessingCard and then Set and Reset the
-                // handle. If an exit skips this, a later TokensChanged handler blocks in WaitOne
-                // indefinitely.
-                if (!await ReloadTokensAsync(cancellationToken))
+                finally
                 {
+                    // Every exit from this task, an exception included, ends the run, so a later
+                    // TokensChanged handler does not wait in WaitOne indefinitely.
                     IsBusy = false;
                     isProcessingCard = false;
-
                     cardProcessingWaitHandle.Set();
-                    _ = cardProcessingWaitHandle.Reset();
-
-                    return;
                 }
-
-                if (!await ProcessActiveTokenAsync(cancellationToken))
-                {
-                    IsBusy = false;
-                    isProcessingCard = false;
-
-                    cardProcessingWaitHandle.Set();
-                    _ = cardProcessingWaitHandle.Reset();
-
-                    return;
-                }
-
-                IsBusy = false;
-                SetCurrentStatusText();
-
-                isProcessingCard = false;
-
-                cardProcessingWaitHandle.Set();
-                _ = cardProcessingWaitHandle.Reset();
             });
         }
 

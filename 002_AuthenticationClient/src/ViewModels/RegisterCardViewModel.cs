@@ -317,8 +317,9 @@ public partial class RegisterCardViewModel : BaseViewModel, IQueryAttributable
                 var sigHelper = new TokenSignatureHelper(this.activeTokenInfo.Token, cert);
                 // Every request is linked to the view model's single token source, so cancelling
                 // that source stops all pending activations.
-                CancellationToken cancellationToken =
-                    CancellationTokenSource.CreateLinkedTokenSource(this.cancellationTokenSource.Token).Token;
+                using CancellationTokenSource linkedTokenSource =
+                    CancellationTokenSource.CreateLinkedTokenSource(this.cancellationTokenSource.Token);
+                CancellationToken cancellationToken = linkedTokenSource.Token;
 
                 EnrollmentRegisterResult regResult = await this.enrollmentService.ActivateCertificateAsync(cert, 
                     sigHelper, cancellationToken);

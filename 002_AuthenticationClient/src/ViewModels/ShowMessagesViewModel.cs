@@ -92,6 +92,12 @@ public  partial class ShowMessagesViewModel : BaseViewModel, IQueryAttributable
     
     public async Task InitializeAsync()
     {
+        // The constructor runs this before a query has set the messages; the query runs it again.
+        if (this.UserMessages == null)
+        {
+            return;
+        }
+
         this.IsBusy = false;
         this.userMessageIndex = 0;
         // The last valid index is one less than the count; with a single message it is 0, so

@@ -193,7 +193,7 @@ public partial class UnblockPin1ViewModel: BaseViewModel, IQueryAttributable {
       // A non-null but empty message still counts as failure here, though no unlock-code error is
       // shown.
       if (errorMessage != null) {
-        logger.LogError("PIN change unsuccessful", errorMessage);
+        logger.LogError("PIN change unsuccessful: {0}", errorMessage);
         return;
       }
 

@@ -273,8 +273,9 @@ public partial class DropdownControl : ContentView, System.ComponentModel.INotif
     // up the X and Y values to get the absolute screen coordinates.
     Point GetScreenCoords(View view)
     {
-        // This will actually be relative to our parent, but we'll use it as an starting point
-        var pointOnScreen = new Point(view.X, view.Y);
+        // This will actually be relative to our parent, but we'll use it as an starting point.
+        // A Grid's own offset is added in the walk below, so it does not start the point.
+        var pointOnScreen = view is Grid ? new Point() : new Point(view.X, view.Y);
 
         // We'll go up the tree (begin with the immediate parent) until there are none
         while (true)

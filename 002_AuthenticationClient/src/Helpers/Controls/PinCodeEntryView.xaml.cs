@@ -143,7 +143,7 @@ public partial class PinCodeEntryView : ContentView
     {
         if (e.PropertyName == Entry.IsPasswordProperty.PropertyName)
         {
-            ((SecureString)GetValue(SecurePasswordProperty)).IsVisible = passwordEntry.IsPassword;
+            ((SecureString)GetValue(SecurePasswordProperty)).IsVisible = !passwordEntry.IsPassword;
         }
     }
 
