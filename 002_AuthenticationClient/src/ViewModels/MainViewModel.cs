@@ -1102,13 +1102,11 @@ namespace AuthenticationClient.ViewModels
 
                     if (!await ReloadTokensAsync(cancellationToken))
                     {
-                        IsBusy = false;
                         return;
                     }
 
                     if (!await ProcessActiveTokenAsync(cancellationToken))
                     {
-                        IsBusy = false;
                         return;
                     }
 
