@@ -26,10 +26,7 @@ public class PinJobsTests(AppFixture app)
         try
         {
             var viewModel = await ChangePinPageAsync();
-            await EnterAsync(Pin, "currentPinCodeEntryView");
-            await EnterAsync("654321", "newPinCodeEntryView");
-            await EnterAsync("654321", "repeatPinCodeEntryView");
-            await PressAsync(viewModel.ExecutePinChangeCommand);
+            await ChangePinAsync(viewModel, Pin, "654321");
 
             await WaitForPageAsync<ChangePin1ConfirmationPage>();
             Assert.Equal(AppResources.Authentication_WrongPin, Login(Pin));
@@ -47,10 +44,7 @@ public class PinJobsTests(AppFixture app)
     {
         await app.RegisteredCardAsync();
         var viewModel = await ChangePinPageAsync();
-        await EnterAsync("111111", "currentPinCodeEntryView");
-        await EnterAsync("654321", "newPinCodeEntryView");
-        await EnterAsync("654321", "repeatPinCodeEntryView");
-        await PressAsync(viewModel.ExecutePinChangeCommand);
+        await ChangePinAsync(viewModel, "111111", "654321");
 
         Assert.IsType<ChangePin1Page>(CurrentPage);
         Assert.True(viewModel.PinHasErrors);
@@ -69,10 +63,7 @@ public class PinJobsTests(AppFixture app)
             await app.PostAsync("/stub/config", new { minPinLength = 3 });
             await ReloadAsync();
             var viewModel = await ChangePinPageAsync();
-            await EnterAsync(Pin, "currentPinCodeEntryView");
-            await EnterAsync("123", "newPinCodeEntryView");
-            await EnterAsync("123", "repeatPinCodeEntryView");
-            await PressAsync(viewModel.ExecutePinChangeCommand);
+            await ChangePinAsync(viewModel, Pin, "123");
 
             Assert.IsType<ChangePin1Page>(CurrentPage);
             Assert.True(viewModel.NewPinHasErrors);
@@ -161,6 +152,15 @@ public class PinJobsTests(AppFixture app)
         var viewModel = ViewModel<ChangePin1ViewModel>();
         await WaitUntilAsync(() => viewModel.MaxPinLength > 0, "the configured PIN lengths");
         return viewModel;
+    }
+
+    /// <summary>Enters the current PIN and the new one twice, then presses the change button.</summary>
+    private static async Task ChangePinAsync(ChangePin1ViewModel viewModel, string currentPin, string newPin)
+    {
+        await EnterAsync(currentPin, "currentPinCodeEntryView");
+        await EnterAsync(newPin, "newPinCodeEntryView");
+        await EnterAsync(newPin, "repeatPinCodeEntryView");
+        await PressAsync(viewModel.ExecutePinChangeCommand);
     }
 
     /// <summary>
