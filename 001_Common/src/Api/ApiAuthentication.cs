@@ -53,8 +53,7 @@ public class ApiAuthentication : ApiHandler
 				// A 200 carries the request options as payload, while a 204 below is also Success
 				// but with a null payload, so callers must tell "pending request" from "nothing
 				// pending" by the payload, not by the status.
-				PublicKeyCredentialRequestOptions? options = PublicKeyCredentialRequestOptions.FromJson(input);
-				payload = options;
+				payload = PublicKeyCredentialRequestOptions.FromJson(input);
 				result.StatusCode = ApiStatus.ApiStatusCode.Success;
 				result.HttpStatusCode = response.StatusCode;
 				break;
@@ -72,7 +71,7 @@ public class ApiAuthentication : ApiHandler
 				// Sub-status 1216 on a 401 becomes a boolean payload that is true only when that
 				// code is present; a missing body or sub-status gives -1, so the payload is false,
 				// never null.
-				bool authenticationRequired = (code.HasValue ? code.Value : -1) == 1216;
+				bool authenticationRequired = (code ?? -1) == 1216;
 				payload = authenticationRequired;
 				break;
 			case System.Net.HttpStatusCode.InternalServerError:
@@ -85,8 +84,8 @@ public class ApiAuthentication : ApiHandler
 				// A 500 carrying sub-status 1217 is reported to callers as 401 with payload false,
 				// so it takes the same path as an Unauthorized reply whose authentication-required
 				// flag is false.
-				bool noDefaultCredentials = (code.HasValue ? code.Value : -1) == 1217;
-				if (noDefaultCredentials == true)
+				bool noDefaultCredentials = (code ?? -1) == 1217;
+				if (noDefaultCredentials)
 				{
 					result.HttpStatusCode = System.Net.HttpStatusCode.Unauthorized;
 					payload = false;
@@ -101,7 +100,7 @@ public class ApiAuthentication : ApiHandler
 				code = error?.SubStatus?.Code;
 				// Only sub-status 1201 sets a sub-status code and passes the sub-status values on
 				// as payload; any other 403 leaves payload null.
-				if (code == 1201)
+				if (code == (int)ApiStatus.ApiSubStatusCode.MissingRegistrationForCredentials)
 				{
 					result.SubStatusCode = ApiStatus.ApiSubStatusCode.MissingRegistrationForCredentials;
 					payload = error?.SubStatus?.Values;

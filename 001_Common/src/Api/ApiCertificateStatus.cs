@@ -51,10 +51,10 @@ public class ApiCertificateStatus : ApiHandler
         {
             case HttpStatusCode.OK:
                 
-                var ok = await response.Content.ReadAsStringAsync();
+                var responseJson = await response.Content.ReadAsStringAsync();
                 // Only a 200 response is parsed as status data; any other code, including other
                 // 2xx codes, is handled as an error.
-                certificateStatusData = CertificateStatusData.FromJson(ok);
+                certificateStatusData = CertificateStatusData.FromJson(responseJson);
                 apiStatus.StatusCode = ApiStatus.ApiStatusCode.Success;
                 apiStatus.HttpStatusCode =  response.StatusCode;
                 break;

@@ -30,7 +30,7 @@ public class ApiConfiguration : ApiHandler
 
         // Each value is escaped on its own before being put into the query template, so a '&', '='
         // or space in a device model cannot break the query string or add a parameter.
-        string[] urlFormat = new[] { System.Uri.EscapeDataString(appVersion), System.Uri.EscapeDataString(osVersion), System.Uri.EscapeDataString(osType), System.Uri.EscapeDataString(deviceType), System.Uri.EscapeDataString(deviceModel) };
+        string[] urlFormat = new[] { Uri.EscapeDataString(appVersion), Uri.EscapeDataString(osVersion), Uri.EscapeDataString(osType), Uri.EscapeDataString(deviceType), Uri.EscapeDataString(deviceModel) };
 
         logger.LogDebug("CheckVersionInfo, Calling backend");
 
@@ -58,19 +58,19 @@ public class ApiConfiguration : ApiHandler
             case System.Net.HttpStatusCode.InternalServerError:
                 apiStatus.StatusCode = ApiStatus.ApiStatusCode.Error;
                 apiStatus.HttpStatusCode = response.StatusCode;
-                var jsonContent1 = await response.Content.ReadAsStringAsync();
-                var error1 = JsonSerializer.Deserialize<ExtendedApiError>(jsonContent1);
+                jsonContent = await response.Content.ReadAsStringAsync();
+                var error = JsonSerializer.Deserialize<ExtendedApiError>(jsonContent);
                 // Only the first server message is kept. A missing body object or message list
                 // gives an empty message, never null.
-                apiStatus.Message = error1?.Messages?.FirstOrDefault() ?? string.Empty;
+                apiStatus.Message = error?.Messages?.FirstOrDefault() ?? string.Empty;
                 break;
 
             default:
                 apiStatus.StatusCode = ApiStatus.ApiStatusCode.Error;
                 apiStatus.HttpStatusCode = response.StatusCode;
-                var jsonContent2 = await response.Content.ReadAsStringAsync();
-                var error2 = JsonSerializer.Deserialize<ExtendedApiError>(jsonContent2);
-                apiStatus.Message = error2?.Messages?.FirstOrDefault() ?? string.Empty;
+                jsonContent = await response.Content.ReadAsStringAsync();
+                error = JsonSerializer.Deserialize<ExtendedApiError>(jsonContent);
+                apiStatus.Message = error?.Messages?.FirstOrDefault() ?? string.Empty;
                 break;
         }
 
@@ -90,7 +90,7 @@ public class ApiConfiguration : ApiHandler
         // A null or whitespace-only hash becomes an empty hash parameter, and other values are
         // trimmed, so " abc " and "abc" ask for the same configuration.
         hashValue = string.IsNullOrWhiteSpace(hashValue) ? "" : hashValue.Trim();
-        var urlFormat = new[] { System.Uri.EscapeDataString(hashValue) };
+        var urlFormat = new[] { Uri.EscapeDataString(hashValue) };
         logger.LogDebug("GetConfiguration, Calling backend");
 
         string completeUrl = GetCompleteConfigurationUrl("/api/client-configuration/v2/config?hash={0}", urlFormat);
@@ -112,17 +112,17 @@ public class ApiConfiguration : ApiHandler
             case System.Net.HttpStatusCode.InternalServerError:
                 apiStatus.StatusCode = ApiStatus.ApiStatusCode.Error;
                 apiStatus.HttpStatusCode = response.StatusCode;
-                var jsonContent1 = await response.Content.ReadAsStringAsync();
-                var error1 = JsonSerializer.Deserialize<ExtendedApiError>(jsonContent1);
-                apiStatus.Message = error1?.Messages?.FirstOrDefault() ?? string.Empty;
+                jsonContent = await response.Content.ReadAsStringAsync();
+                var error = JsonSerializer.Deserialize<ExtendedApiError>(jsonContent);
+                apiStatus.Message = error?.Messages?.FirstOrDefault() ?? string.Empty;
                 break;
 
             default:
                 apiStatus.StatusCode = ApiStatus.ApiStatusCode.Error;
                 apiStatus.HttpStatusCode = response.StatusCode;
-                var jsonContent2 = await response.Content.ReadAsStringAsync();
-                var error2 = JsonSerializer.Deserialize<ExtendedApiError>(jsonContent2);
-                apiStatus.Message = error2?.Messages?.FirstOrDefault() ?? string.Empty;
+                jsonContent = await response.Content.ReadAsStringAsync();
+                error = JsonSerializer.Deserialize<ExtendedApiError>(jsonContent);
+                apiStatus.Message = error?.Messages?.FirstOrDefault() ?? string.Empty;
                 break;
         }
 
@@ -137,7 +137,7 @@ public class ApiConfiguration : ApiHandler
 
         // The platform is sent upper-cased, so "ios" and "iOS" give the same query; a null
         // platform throws here before any request is made.
-        var urlFormat = new[] { System.Uri.EscapeDataString(osPlatform.ToUpperInvariant()) };
+        var urlFormat = new[] { Uri.EscapeDataString(osPlatform.ToUpperInvariant()) };
         logger.LogDebug("GetMessages, Calling backend");
 
         string completeUrl = GetCompleteConfigurationUrl("/api/client-messages/v1/messages?platform={0}", urlFormat);
@@ -159,17 +159,17 @@ public class ApiConfiguration : ApiHandler
             case System.Net.HttpStatusCode.InternalServerError:
                 apiStatus.StatusCode = ApiStatus.ApiStatusCode.Error;
                 apiStatus.HttpStatusCode = response.StatusCode;
-                var jsonContent1 = await response.Content.ReadAsStringAsync();
-                var error1 = JsonSerializer.Deserialize<ExtendedApiError>(jsonContent1);
-                apiStatus.Message = error1?.Messages?.FirstOrDefault() ?? string.Empty;
+                jsonContent = await response.Content.ReadAsStringAsync();
+                var error = JsonSerializer.Deserialize<ExtendedApiError>(jsonContent);
+                apiStatus.Message = error?.Messages?.FirstOrDefault() ?? string.Empty;
                 break;
 
             default:
                 apiStatus.StatusCode = ApiStatus.ApiStatusCode.Error;
                 apiStatus.HttpStatusCode = response.StatusCode;
-                var jsonContent2 = await response.Content.ReadAsStringAsync();
-                var error2 = JsonSerializer.Deserialize<ExtendedApiError>(jsonContent2);
-                apiStatus.Message = error2?.Messages?.FirstOrDefault() ?? string.Empty;
+                jsonContent = await response.Content.ReadAsStringAsync();
+                error = JsonSerializer.Deserialize<ExtendedApiError>(jsonContent);
+                apiStatus.Message = error?.Messages?.FirstOrDefault() ?? string.Empty;
                 break;
         }
 

@@ -52,10 +52,10 @@ public class ApiEnrollment : ApiHandler {
 
             switch (response.StatusCode) {
                 case HttpStatusCode.OK:
-                    var sj = await response.Content.ReadAsStringAsync();
+                    var responseJson = await response.Content.ReadAsStringAsync();
                     // On success the result holds the credential creation options parsed from the
                     // body. The caller has to cast it back to that type.
-                    result = CredentialCreateOptions.FromJson(sj);
+                    result = CredentialCreateOptions.FromJson(responseJson);
                     apiStatus.StatusCode = ApiStatus.ApiStatusCode.Success;
                     apiStatus.HttpStatusCode = response.StatusCode;
                     break;
@@ -66,8 +66,8 @@ public class ApiEnrollment : ApiHandler {
                 // the ExtendedApiError shape. A non-JSON body throws, and the catch below turns it
                 // into a network or undetermined error.
                 default:
-                    var sjd = await response.Content.ReadAsStringAsync();
-                    var apierror = JsonSerializer.Deserialize<ExtendedApiError>(sjd);
+                    var data = await response.Content.ReadAsStringAsync();
+                    var apierror = JsonSerializer.Deserialize<ExtendedApiError>(data);
                     apiStatus.StatusCode = ApiStatus.ApiStatusCode.Error;
                     apiStatus.HttpStatusCode = response.StatusCode;
                     // A body without a sub status leaves the sub status Undefined.
@@ -123,10 +123,10 @@ public class ApiEnrollment : ApiHandler {
 
             switch (response.StatusCode) {
                 case HttpStatusCode.OK:
-                    var certification = await response.Content.ReadAsStringAsync();
+                    var responseJson = await response.Content.ReadAsStringAsync();
                     // Only the certificate is kept from the registration response. The result is
                     // null if the response parses to null.
-                    result = RegistrationResponse.FromJson(certification)?.Certificate;
+                    result = RegistrationResponse.FromJson(responseJson)?.Certificate;
                     apiStatus.StatusCode = ApiStatus.ApiStatusCode.Success;
                     apiStatus.HttpStatusCode = response.StatusCode;
                     break;
