@@ -36,14 +36,12 @@ public class AuthenticationService : IAuthenticationService
     /// </summary>
     public async Task<CheckPendingRequestsResult> CheckPendingRequestsAsync(List<string> credentialIds, CancellationToken cancellationToken)
     {
-        var result = await CheckPendingRequestsAsync(string.Empty, credentialIds, cancellationToken);
-        return result;
+        return await CheckPendingRequestsAsync(string.Empty, credentialIds, cancellationToken);
     }
 
     public async Task<CheckPendingRequestsResult> CheckPendingRequestsAsync(string autostartToken, string credentialId, CancellationToken cancellationToken)
     {
-        var result = await CheckPendingRequestsAsync(autostartToken, new List<string> { credentialId }, cancellationToken);
-        return result;
+        return await CheckPendingRequestsAsync(autostartToken, new List<string> { credentialId }, cancellationToken);
     }
 
     /// <summary>
@@ -69,7 +67,7 @@ public class AuthenticationService : IAuthenticationService
 
         // Forbidden, Unauthorized and Conflict get their own results; any other failed status
         // becomes ErrorOccurred.
-        if (apiResult.ApiStatus.StatusCode != Common.Models.Api.ApiStatus.ApiStatusCode.Success)
+        if (apiResult.ApiStatus.StatusCode != ApiStatus.ApiStatusCode.Success)
         {
             if (apiResult.ApiStatus.HttpStatusCode == HttpStatusCode.Forbidden)
             {
@@ -145,9 +143,7 @@ public class AuthenticationService : IAuthenticationService
         var publicKeyCredentialGet = await Fido2Helper.GetPublicKeyCredentialAsync(credentialRequestOptions!, signatureHelper,
             api.GetBaseUri(), null, x509Certificate, signCounter, oobExtensionRequests);
 
-        var completeResult = await CompleteAuthRequestAsync(api, publicKeyCredentialGet, cancellationToken);
-
-        return completeResult;
+        return await CompleteAuthRequestAsync(api, publicKeyCredentialGet, cancellationToken);
     }
 
     /// <summary>
@@ -159,7 +155,7 @@ public class AuthenticationService : IAuthenticationService
 
         var apiResult = await api.CompleteAuthRequestAsync(publicKeyCredentialGet, cancellationToken);
 
-        if (apiResult.ApiStatus.StatusCode != Common.Models.Api.ApiStatus.ApiStatusCode.Success)
+        if (apiResult.ApiStatus.StatusCode != ApiStatus.ApiStatusCode.Success)
         {
             if (apiResult.ApiStatus.HttpStatusCode == HttpStatusCode.BadRequest)
             {
@@ -194,7 +190,7 @@ public class AuthenticationService : IAuthenticationService
         // The challenge is sent base64url-encoded as the session identifier.
         var apiResult = await api.CancelAuthRequestAsync(Fido2NetLib.Base64Url.Encode(credentialRequestOptions?.Challenge!));
 
-        if (apiResult.ApiStatus.StatusCode != Common.Models.Api.ApiStatus.ApiStatusCode.Success)
+        if (apiResult.ApiStatus.StatusCode != ApiStatus.ApiStatusCode.Success)
         {
             logger.LogDebug("Status not Success, returning false ({eventAuthCancel})", "Cert Auth Cancel");
             return false;
@@ -213,7 +209,7 @@ public class AuthenticationService : IAuthenticationService
     public OobExtensionRequest[] GetAuthSessionExtensions()
     {
         string extension;
-        List<OobExtensionRequest> ers = new();
+        List<OobExtensionRequest> extensionRequests = new();
 
         if (credentialRequestOptions == null || credentialRequestOptions.Extensions == null)
             return new OobExtensionRequest[2];
@@ -222,28 +218,28 @@ public class AuthenticationService : IAuthenticationService
             !string.IsNullOrEmpty(extension))
         {
             // Each extension value is base64url-encoded UTF-8 JSON and is decoded before parsing.
-            var extensionBX = Fido2NetLib.Base64Url.Decode(extension);            
-            ers.Add(OobAuthExtensionRequest.FromJson(System.Text.Encoding.UTF8.GetString(extensionBX)));
+            var extensionBytes = Fido2NetLib.Base64Url.Decode(extension);            
+            extensionRequests.Add(OobAuthExtensionRequest.FromJson(System.Text.Encoding.UTF8.GetString(extensionBytes)));
         }
         if (credentialRequestOptions.Extensions.TryGetValue("oobsign", out extension!) &&
             !string.IsNullOrEmpty(extension))
         {
-            var extensionBX = Fido2NetLib.Base64Url.Decode(extension);
-            ers.Add(OobSignExtensionRequest.FromJson(System.Text.Encoding.UTF8.GetString(extensionBX)));
+            var extensionBytes = Fido2NetLib.Base64Url.Decode(extension);
+            extensionRequests.Add(OobSignExtensionRequest.FromJson(System.Text.Encoding.UTF8.GetString(extensionBytes)));
         }
 
         // A null placeholder keeps the correlation id out of the first slot when neither auth nor
         // sign is present; e.g. only correlationId gives [null, correlationRequest].
-        if (ers.Count == 0)
-            ers.Add(null);
+        if (extensionRequests.Count == 0)
+            extensionRequests.Add(null);
 
         if (credentialRequestOptions.Extensions.TryGetValue("correlationId", out extension!) &&
             !string.IsNullOrEmpty(extension))
         {
-            ers.Add(new OobAuthCorrelationIdRequest(extension));
+            extensionRequests.Add(new OobAuthCorrelationIdRequest(extension));
         }
 
-        return ers.ToArray();
+        return extensionRequests.ToArray();
     }
     /// <summary>
     /// Sets the shared transaction id from the correlationId extension; if there is none, the id
@@ -286,19 +282,19 @@ public class AuthenticationService : IAuthenticationService
     /// </summary>
     public List<string> GetAuthRequestAllowedCredentialIds()
     {
-        List<string> bytes = new();
+        List<string> credentialIds = new();
         if (credentialRequestOptions == null ||
             credentialRequestOptions.AllowCredentials == null ||
             credentialRequestOptions.AllowCredentials.Count == 0)
-            return bytes;
+            return credentialIds;
 
-        foreach (var pkcd in credentialRequestOptions.AllowCredentials)
+        foreach (var credentialDescriptor in credentialRequestOptions.AllowCredentials)
         {
-            if (pkcd.Id != null) // nulltest for warning suppression compiler
-                bytes.Add(Base64Helper.Base64Encode(pkcd.Id));
+            if (credentialDescriptor.Id != null) // nulltest for warning suppression compiler
+                credentialIds.Add(Base64Helper.Base64Encode(credentialDescriptor.Id));
 
         }
-        return bytes;
+        return credentialIds;
     }    
     #endregion
 }

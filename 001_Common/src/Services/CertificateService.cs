@@ -34,7 +34,7 @@ public class CertificateService : ICertificateService
 
         var result = await api.CheckRevocationStatusAsync(x509Certificates);
 
-        if (result.ApiStatus.StatusCode != Common.Models.Api.ApiStatus.ApiStatusCode.Success)
+        if (result.ApiStatus.StatusCode != ApiStatus.ApiStatusCode.Success)
         {
             logger.LogDebug("Failed call to server");
             return new Dictionary<string, CertificateStatus>();
@@ -42,8 +42,6 @@ public class CertificateService : ICertificateService
 
         logger.LogDebug("Successful call to backend on {url}", ApiHandler.LastUsedServerUrl);
 
-        var dict = result.ValueObject as Dictionary<string, CertificateStatus>;
-
-        return dict ?? new Dictionary<string, CertificateStatus>();
+        return result.ValueObject as Dictionary<string, CertificateStatus> ?? new Dictionary<string, CertificateStatus>();
     }    
 }

@@ -53,7 +53,7 @@ public class ConfigurationService : IConfigurationService
         var apiConf = new ApiConfiguration(httpClientHelper, logger, localConfigurationService.AuthenticationBaseUrl);
         var apiResult = await apiConf.CheckVersionInfo(appVersion, osVersion, osName, deviceIdiom, deviceModel);
 
-        if (apiResult.ApiStatus.StatusCode != Common.Models.Api.ApiStatus.ApiStatusCode.Success)
+        if (apiResult.ApiStatus.StatusCode != ApiStatus.ApiStatusCode.Success)
         {
             logger.LogDebug("Status not Success, returning AppVersionNotOK (HTTP {code})", apiResult.ApiStatus.HttpStatusCode);
             return new CheckVersionResult(CheckVersionResultCode.ErrorOccurred);
@@ -85,7 +85,7 @@ public class ConfigurationService : IConfigurationService
 
         var apiResult = await apiConf.GetConfiguration(hash);
 
-        if (apiResult.ApiStatus.StatusCode != Common.Models.Api.ApiStatus.ApiStatusCode.Success)
+        if (apiResult.ApiStatus.StatusCode != ApiStatus.ApiStatusCode.Success)
         {
             logger.LogDebug("Status not Success, returning false");
             result.ResultCode = GetConfigurationResultCode.ErrorOccurred;
@@ -129,10 +129,10 @@ public class ConfigurationService : IConfigurationService
 
                     // Trusted servers are removed before the new values are written.
                     preferencesService.RemoveTrustedServers();
-                    var resultsBX = await Task.WhenAll(tasks);
+                    var writeResults = await Task.WhenAll(tasks);
                     // Any single failed write gives ValidateNotOk, though the writes that
                     // succeeded remain stored.
-                    var successes = resultsBX.All(x => x);
+                    var successes = writeResults.All(x => x);
 
                     if (successes)
                     {
@@ -182,7 +182,7 @@ public class ConfigurationService : IConfigurationService
         
         var apiResult = await apiConf.GetMessages(os);
 
-        if (apiResult.ApiStatus.StatusCode != Common.Models.Api.ApiStatus.ApiStatusCode.Success)
+        if (apiResult.ApiStatus.StatusCode != ApiStatus.ApiStatusCode.Success)
         {
             logger.LogDebug("Status not Success, returning null");
             return null;

@@ -24,7 +24,7 @@ namespace Common.Services
         Task<bool> SetDebugginModeEnabledAsync(bool enabled);
         Task<bool> SetTokenHiddenMessageHashesAsync(Dictionary<string, string> hiddenMessageHashes);
         Task<Dictionary<string, string>?> GetTokenHiddenMessageHashesAsync();
-        Task<bool> SetHiddenExpiringTokenIdsAsync(HashSet<string> tokenId);
+        Task<bool> SetHiddenExpiringTokenIdsAsync(HashSet<string> tokenIds);
         Task<HashSet<string>?> GetHiddenExpiringTokenIdsAsync();
     }
 }

@@ -106,12 +106,6 @@ namespace Common.Services
                 return;
             }
 
-            var content = new Dictionary<string, string>
-            {
-                { "Exception", exception.Message },
-                { "StackTrace", exception.StackTrace ?? "" }
-            };
-
             this.logger.LogError("Exception occurred in PreferencesService");
             this.logger.LogError(exception, description);
         }
@@ -740,13 +734,13 @@ namespace Common.Services
             return messages ?? new Dictionary<string, string>();
         }
 
-        public async Task<bool> SetHiddenExpiringTokenIdsAsync(HashSet<string> tokenId)
+        public async Task<bool> SetHiddenExpiringTokenIdsAsync(HashSet<string> tokenIds)
         {
             try
             {
                 // The set is written as a JSON array. Reading it back into a HashSet collapses any
                 // duplicate ids.
-                string json = JsonSerializer.Serialize(tokenId);
+                string json = JsonSerializer.Serialize(tokenIds);
                 Preferences.Set(HiddenExpiringTokenIdsKey, json);
 
                 return true;
@@ -761,14 +755,14 @@ namespace Common.Services
 
         public async Task<HashSet<string>?> GetHiddenExpiringTokenIdsAsync()
         {
-            HashSet<string>? messages = null;
+            HashSet<string>? tokenIds = null;
 
             try
             {
                 var json = Preferences.Get(HiddenExpiringTokenIdsKey, null);
                 if (json != null)
                 {
-                    messages = JsonSerializer.Deserialize<HashSet<string>>(json);
+                    tokenIds = JsonSerializer.Deserialize<HashSet<string>>(json);
                 }
             }
             catch (Exception ex)
@@ -777,7 +771,7 @@ namespace Common.Services
             }
 
             // Never returns null: a missing key or unreadable JSON gives an empty set.
-            return messages ?? new HashSet<string>();
+            return tokenIds ?? new HashSet<string>();
         }
 
     }
