@@ -21,13 +21,13 @@ public partial class AboutJalvetorViewModel : BaseViewModel
     {
         // new Uri throws UriFormatException if the configured user guide URL is missing or not
         // absolute, so the command fails before the browser opens.
-        await Microsoft.Maui.ApplicationModel.Browser.OpenAsync(new Uri(configurationService.JalvetorUserGuideUrl));
+        await Browser.OpenAsync(new Uri(configurationService.JalvetorUserGuideUrl));
     }
 
     [RelayCommand]
     private async Task GoToLicenseInformationUrlAsync()
     {
         // Same rule as the user guide: the licence URL must be an absolute URI string.
-        await Microsoft.Maui.ApplicationModel.Browser.OpenAsync(new Uri(configurationService.JalvetorLicenseUrl));
+        await Browser.OpenAsync(new Uri(configurationService.JalvetorLicenseUrl));
     }
 }

@@ -151,8 +151,8 @@ public partial class AuthenticationViewModel : BaseViewModel, IQueryAttributable
         TokenHelper tokenHelper = new(ActiveTokenInfo.Token, logger);
         try
         {
-            var deviceInfo = tokenHelper.LoginToToken(pinTypeAuthentication, pinCodeEntryValue);
-            PinErrorMessage = string.IsNullOrEmpty(deviceInfo) ? string.Empty : deviceInfo;
+            var errorMessage = tokenHelper.LoginToToken(pinTypeAuthentication, pinCodeEntryValue);
+            PinErrorMessage = string.IsNullOrEmpty(errorMessage) ? string.Empty : errorMessage;
             PinHasErrors = string.IsNullOrEmpty(PinErrorMessage) == false;
 
             // The PIN is cleared from both the secure string and the visible text on success and
@@ -162,7 +162,7 @@ public partial class AuthenticationViewModel : BaseViewModel, IQueryAttributable
             // A non-null result from LoginToToken is handled as a failed login and its text is
             // shown as the PIN error. Null means the card accepted the PIN and the request may be
             // completed.
-            if(deviceInfo is not null)
+            if(errorMessage is not null)
             {
                 if(activeTokenInfo.Token.IsPinBlocked(pinTypeAuthentication))
                 {
@@ -194,7 +194,7 @@ public partial class AuthenticationViewModel : BaseViewModel, IQueryAttributable
                 // The processing page is pushed before the network check, so a lost connection is
                 // shown as a message state on that page rather than on the PIN page.
                 await Shell.Current.Navigation.PushAsync(new AuthenticationProcessingPage(this));
-                if (Microsoft.Maui.Networking.Connectivity.Current.NetworkAccess != NetworkAccess.Internet)
+                if (Connectivity.Current.NetworkAccess != NetworkAccess.Internet)
                 {
                     IsBusy = false;
                     // Returns without logging out here; the finally block still runs after this

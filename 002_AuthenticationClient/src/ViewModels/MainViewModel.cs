@@ -504,15 +504,15 @@ namespace AuthenticationClient.ViewModels
             }
             catch (HttpRequestException httpEx)
             {
-                (ApiHandler.ApiExceptionReason reason, string reasonMessage, string reasonCode) ex = ApiHandler.GetExceptionReason(httpEx);
+                (ApiHandler.ApiExceptionReason reason, string reasonMessage, string serverUrl) exceptionReason = ApiHandler.GetExceptionReason(httpEx);
 
-                this.logger.LogError(httpEx, "Version check: Error when requesting ({eventCheckVersion}). {reasonMessage}-{reasonCode}", Sample.Log.Event.CHECK_VERSION, ex.reasonMessage, ex.reason);
+                this.logger.LogError(httpEx, "Version check: Error when requesting ({eventCheckVersion}). {reasonMessage}-{reasonCode}", Sample.Log.Event.CHECK_VERSION, exceptionReason.reasonMessage, exceptionReason.reason);
                 this.SetMessageState(GenericMessageState.GenericServerConnectError, this.localConfigurationService.AuthenticationBaseUrl);
                 return false;
             }
             catch (Exception ex)
             {
-                (ApiHandler.ApiExceptionReason reason, string reasonMessage, string reasonCode) = ApiHandler.GetExceptionReason(ex);
+                (ApiHandler.ApiExceptionReason reason, string reasonMessage, string _) = ApiHandler.GetExceptionReason(ex);
 
                 this.logger.LogError(ex, "Version check: It was not possible to perform the check as requested ({eventCheckVersion}). {reasonMessage}-{reasonCode}", Sample.Log.Event.CHECK_VERSION, reasonMessage, reason);
                 this.SetMessageState(GenericMessageState.UnknownError, this.localConfigurationService.AuthenticationBaseUrl);
@@ -565,7 +565,7 @@ namespace AuthenticationClient.ViewModels
                 availableReaders = cardManagementService.GetAvailableReaders(false);
 
                 var tokens = await GetConnectedTokensAsync(cancellationToken);
-                ConnectedTokens = new List<TokenInfo>(tokens.AsEnumerable());
+                ConnectedTokens = new List<TokenInfo>(tokens);
 
                 if (IsTokenAvailable)
                 {
@@ -864,9 +864,9 @@ namespace AuthenticationClient.ViewModels
                 }
 
                 // Use the token with the accountId we got, and if not found - the first one
-                TokenInfo token = connectedTokens.FirstOrDefault(tokens =>
+                TokenInfo token = connectedTokens.FirstOrDefault(connectedToken =>
                 {
-                    return tokens.TokenSerialNumber == tokenSerialNumber;
+                    return connectedToken.TokenSerialNumber == tokenSerialNumber;
                 });
 
                 if (token != null)
@@ -904,7 +904,7 @@ namespace AuthenticationClient.ViewModels
                 string personDisplayName = string.Empty;
 
                 List<X509Certificate2> certificatesToCheck = certificates.Values
-                                                    .SelectMany(certificate => certificate)
+                                                    .SelectMany(certificateList => certificateList)
                                                     .ToList();
 
                 Dictionary<string, CertificateStatus> certStatuses = await certificateService.CheckRevocationStatusAsync(certificatesToCheck);
@@ -928,7 +928,7 @@ namespace AuthenticationClient.ViewModels
 
                 /*
                  * Take the authenticationCertificates:
-                 * Uses the cardId as index in the credentialIds list (dictionary) Since this contains all cardManagementService certificates we've found, this is used as a sort of validation too.
+                 * Uses the thumbprint as index in the credentialIds list (dictionary) Since this contains all cardManagementService certificates we've found, this is used as a sort of validation too.
                  *
                  * Certificates that do not reside in the list, have expired or are not accepted are skipped
                  */
@@ -936,10 +936,10 @@ namespace AuthenticationClient.ViewModels
                 Dictionary<string, X509Certificate2> validCertificates = new Dictionary<string, X509Certificate2>();
                 foreach (X509Certificate2 cert in certificates[PinType.Authentication])
                 {
-                    string indata = Base64Helper.Base64Encode(CertificateHelper.GetCredentialId(cert));
-                    string cardId = cert.Thumbprint.ToLower();
+                    string credentialId = Base64Helper.Base64Encode(CertificateHelper.GetCredentialId(cert));
+                    string thumbprint = cert.Thumbprint.ToLower();
 
-                    if (!certStatuses.TryGetValue(cardId, out CertificateStatus value))
+                    if (!certStatuses.TryGetValue(thumbprint, out CertificateStatus certificateStatus))
                     {
                         continue;
                     }
@@ -950,7 +950,7 @@ namespace AuthenticationClient.ViewModels
                         continue;
                     }
 
-                    if (value == null || value.RevocationStatus.Status != CredentialStatus.Accepted)
+                    if (certificateStatus == null || certificateStatus.RevocationStatus.Status != CredentialStatus.Accepted)
                     {
                         logger.LogDebug("Skipping unaccepted credential in list of credentialIds (Subject: {subjectName} Issuer: {issuerName} S/N: {serialNumber}", cert.SubjectName.Name, cert.IssuerName.Name, cert.SerialNumber);
                         continue;
@@ -968,7 +968,7 @@ namespace AuthenticationClient.ViewModels
                         }
                     }
 
-                    validCertificates[indata] = cert;
+                    validCertificates[credentialId] = cert;
                 }
 
                 if (certificates.Values.Any(certificateList => certificateList.Count > 0))
@@ -986,9 +986,9 @@ namespace AuthenticationClient.ViewModels
                     };
 
                     // Check if the token is not already in the list
-                    TokenInfo foundToken = connectedTokens.FirstOrDefault(tokens =>
+                    TokenInfo foundToken = connectedTokens.FirstOrDefault(connectedToken =>
                     {
-                        return tokens.TokenSerialNumber == tokenSerialNumber;
+                        return connectedToken.TokenSerialNumber == tokenSerialNumber;
 
                     });
 
@@ -1187,9 +1187,7 @@ namespace AuthenticationClient.ViewModels
             {
                 foreach (string credentialId in this.ActiveTokenInfo.CredentialIds.Keys)
                 {
-                    string allowedCredId = credentialId;
-
-                    if (allowedCredId == allowedCredentialId)
+                    if (credentialId == allowedCredentialId)
                     {
                         logger.LogDebug("Found allowed credential on active token. CredentialId = {id}", allowedCredentialId);
                         certificate = this.ActiveTokenInfo.CredentialIds[credentialId];
