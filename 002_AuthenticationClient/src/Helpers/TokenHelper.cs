@@ -99,9 +99,9 @@ public class TokenHelper
                         // again, because the recursion has no depth limit.
                         return LoginToToken(pinType, pinCode);
                     }
-                    catch (Pkcs11Exception ex2)
+                    catch (Pkcs11Exception logoutException)
                     {
-                        logger?.LogError(ex2, "Unexpected error while performing logout");
+                        logger?.LogError(logoutException, "Unexpected error while performing logout");
 
                         // If the logout fails, the login is not retried and the user gets the
                         // general card error.

@@ -236,7 +236,7 @@ namespace AuthenticationClient.Services
 
         private async Task UpdateAppTitleAsync(string environment)
         {
-            string appTitle = Microsoft.Maui.ApplicationModel.AppInfo.Current.Name;
+            string appTitle = AppInfo.Current.Name;
             // Only non-production gets a suffix; for example, a test setup whose configuration
             // name is "Test" gives "AppName (Test)".
             if (environment != Common.Services.ILocalConfigurationService.EnvironmentNameProduction)

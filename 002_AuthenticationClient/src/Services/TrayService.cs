@@ -23,7 +23,7 @@ namespace AuthenticationClient.Services
             Accessory
         }
 
-        private const string NSStatusBaseHandleName = "NSStatusBar";
+        private const string NSStatusBarHandleName = "NSStatusBar";
         private const string SystemStatusBarSelectorName = "systemStatusBar";
         private const string StatusItemWithLengthHandleName = "statusItemWithLength:";
         private const string ButtonHandleName = "button";
@@ -41,7 +41,7 @@ namespace AuthenticationClient.Services
         private const string SetActivationPolicyHandleName = "setActivationPolicy:";
         private const string ActivationPolicyHandleName = "activationPolicy";
         private const string AppDidBecomeActiveHandleName = "appDidBecomeActive:";
-        private const string NSApplicationAppDidBecomeActiveNotification = "NSApplicationDidBecomeActiveNotification";
+        private const string NSApplicationDidBecomeActiveNotification = "NSApplicationDidBecomeActiveNotification";
 
         /// <summary>
         /// Minus one asks the status bar to size the item to its content instead of a fixed width.
@@ -99,7 +99,7 @@ namespace AuthenticationClient.Services
 
             // The status bar is reached through raw Objective-C messages, so a misspelled selector
             // constant fails only at run time.
-            statusBar = Runtime.GetNSObject(Class.GetHandle(NSStatusBaseHandleName));
+            statusBar = Runtime.GetNSObject(Class.GetHandle(NSStatusBarHandleName));
             systemStatusBar = statusBar.PerformSelector(new Selector(SystemStatusBarSelectorName));
 
             // create item in menu area
@@ -132,7 +132,7 @@ namespace AuthenticationClient.Services
             NSNotificationCenter.DefaultCenter.AddObserver(this, new Selector(AppDidHideHandleName), new NSString(NSApplicationDidHideNotification), sharedApplication);
             // Both observers are limited to notifications sent by the shared application, and each
             // handler repeats the matching policy change itself.
-            NSNotificationCenter.DefaultCenter.AddObserver(this, new Selector(AppDidBecomeActiveHandleName), new NSString(NSApplicationAppDidBecomeActiveNotification), sharedApplication);
+            NSNotificationCenter.DefaultCenter.AddObserver(this, new Selector(AppDidBecomeActiveHandleName), new NSString(NSApplicationDidBecomeActiveNotification), sharedApplication);
         }
 
         #region Native methods

@@ -1,5 +1,3 @@
-using System.CodeDom.Compiler;
-
 namespace AuthenticationClient.Helpers.Controls;
 
 public partial class ActiveUserInfoView : ContentView

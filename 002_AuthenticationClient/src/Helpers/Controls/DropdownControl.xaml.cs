@@ -37,7 +37,7 @@ public partial class DropdownControl : ContentView, System.ComponentModel.INotif
 
     #region BindableProperties
     public static readonly BindableProperty ItemsSourceProperty =
-        BindableProperty.Create(nameof(ItemsSource), typeof(IList), typeof(DropdownControl), default(IList));
+        BindableProperty.Create(nameof(ItemsSource), typeof(IList), typeof(DropdownControl), null);
 
     public static readonly BindableProperty SelectedItemProperty =
         BindableProperty.Create(nameof(SelectedItem), typeof(object), typeof(DropdownControl),

@@ -23,9 +23,8 @@ public partial class AuthenticationProcessingPage : ContentPage
     {
         base.OnAppearing();
 
-        var vm = BindingContext as AuthenticationViewModel;
         // Runs on every appearance; if the binding context is not an AuthenticationViewModel, the
         // null-conditional yields a null task, and awaiting it throws.
-        await vm?.InitializeMenuServiceAsync(this);
+        await (BindingContext as AuthenticationViewModel)?.InitializeMenuServiceAsync(this);
     }
 }

@@ -44,16 +44,16 @@ internal static class ColorAnimationExtensions_Button
 	{
 		return new Animation(v =>
 		{
-			element.TextColor = ((Color)element.TextColor).WithRed(v);
-		}, (double)element.TextColor.Red, targetRed);
+			element.TextColor = element.TextColor.WithRed(v);
+		}, element.TextColor.Red, targetRed);
 	}
 
 	internal static Animation getTextGreenAnimation(this Button element, float targetGreen)
-		=> new(v => element.TextColor = ((Color)element.TextColor).WithGreen(v), (double)element.TextColor.Green, targetGreen);
+		=> new(v => element.TextColor = element.TextColor.WithGreen(v), element.TextColor.Green, targetGreen);
 
 	internal static Animation getTextBlueAnimation(this Button element, float targetBlue)
-		=> new(v => element.TextColor = ((Color)element.TextColor).WithBlue(v), (double)element.TextColor.Blue, targetBlue);
+		=> new(v => element.TextColor = element.TextColor.WithBlue(v), element.TextColor.Blue, targetBlue);
 
 	internal static Animation getTextAlphaColorAnimation(this Button element, float targetAlpha)
-		=> new(v => element.TextColor = ((Color)element.TextColor).WithAlpha((float)v), (double)element.TextColor.Alpha, targetAlpha);
+		=> new(v => element.TextColor = element.TextColor.WithAlpha((float)v), element.TextColor.Alpha, targetAlpha);
 }
