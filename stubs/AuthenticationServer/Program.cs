@@ -1,4 +1,4 @@
-// Stands in for the national authentication server that the client (001_Common) talks to, which
+// Stands in for the national authentication server that the client (Common) talks to, which
 // can't be had here. It keeps everything in memory and computes each answer from what it is sent:
 // a signed configuration JWT, version check, messages, certificate status, FIDO2 registration
 // (ra connect/activate) and authentication (auth start/complete/cancel), plus a /stub side channel
